@@ -1,0 +1,21 @@
+namespace TaldeTo.Engine.Market;
+
+/// <summary>Canonical factor column names.</summary>
+public static class FactorNames
+{
+    /// <summary>
+    /// Each value equals its own identifier through nameof, so renaming a constant also renames the
+    /// column it denotes.
+    /// </summary>
+    public const string Price = nameof(Price);
+    public const string ChangePct = nameof(ChangePct);
+    public const string DayAmount = nameof(DayAmount);
+    public const string Strength = nameof(Strength);
+    public const string BuyVol = nameof(BuyVol);
+    public const string SellVol = nameof(SellVol);
+    public const string HlMidPct = nameof(HlMidPct);
+    public const string HighestPrice = nameof(HighestPrice);
+    public const string AvgStrength = nameof(AvgStrength);
+    public const string ChangeAngle = nameof(ChangeAngle);
+    public const string LowestPrice = nameof(LowestPrice);
+}

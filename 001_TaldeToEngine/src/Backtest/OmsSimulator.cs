@@ -257,8 +257,8 @@ public sealed class OmsSimulator
         var now = ParseTime(_index);
         long idxHms = StrategyDslContext.HmsOf(_index);
         int lossCount = _lossCount, tradeCount = _tradeCount;
-        if (_s.BuyBanByTradeCount && _s.BuyBanTradeCount <= lossCount) return true;
-        if (_s.BuyBanByLossCount && _s.BuyBanLossCount <= tradeCount) return true;
+        if (_s.BuyBanByTradeCount && _s.BuyBanTradeCount <= tradeCount) return true;
+        if (_s.BuyBanByLossCount && _s.BuyBanLossCount <= lossCount) return true;
         if (_s.BuyBanByTime && _s.BuyBanStartHms < idxHms && idxHms < _s.BuyBanEndHms) return true;
         if (_s.BuyBanByInterval && now <= _lastTradeTime) return true;
         if (_s.BuyBanByLossInterval && now <= _lossSellTime) return true;

@@ -98,13 +98,13 @@ public static class CandlePatternTrainer
 
                 rows.Add(new PatternScoreRow(
                     PatternName: patternName,
-                    Mean: Stat.RoundNp(Stat.Mean(scores), 2),
-                    Max: Stat.RoundNp(scores.Max(), 2),
-                    Min: Stat.RoundNp(scores.Min(), 2),
-                    Std: Stat.RoundNp(std, 2),
-                    Count: scores.Length,
-                    StdScore: resStd,
-                    Date: (long)trainCh));
+                    AvgScore: Stat.RoundNp(Stat.Mean(scores), 2),
+                    MaxScore: Stat.RoundNp(scores.Max(), 2),
+                    MinScore: Stat.RoundNp(scores.Min(), 2),
+                    StdScore: Stat.RoundNp(std, 2),
+                    SampleCount: scores.Length,
+                    ConfidenceScore: resStd,
+                    LastUpdate: (long)trainCh));
             }
         }
         return rows;

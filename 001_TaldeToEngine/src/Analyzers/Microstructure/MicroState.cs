@@ -40,17 +40,17 @@ public sealed class MicroState
 
     // [异常信号]
 
-    /// <summary>层叠挂单异常：(位置, 数量, 间隔, 置信度) 异常层叠挂单列表。</summary>
-    public System.Collections.Generic.List<(int Level, int Qty, int Gap, double Confidence)> Layering = new();
+    /// <summary>层叠挂单异常：(方向 0=卖/1=买, 异常档位数, 大单变化数, 置信度) 异常层叠挂单列表。</summary>
+    public System.Collections.Generic.List<(int Side, int Layer, int Change, double Conf)> Layering = new();
     
-    /// <summary>拉砸异常：(速度, 量能比, 置信度) 异常拉砸价格波动列表。</summary>
-    public System.Collections.Generic.List<(double Velocity, double VolumeRatio, double Confidence)> PumpDump = new();
+    /// <summary>拉砸异常：(价格变化%, 量能比, 置信度) 异常拉砸价格波动列表。</summary>
+    public System.Collections.Generic.List<(double PriceChange, double VolRate, double Conf)> PumpDump = new();
     
-    /// <summary>冰山订单异常：(方向, 档位, 新增量, 重复次数, 补单比, 置信度) 异常冰山订单列表。</summary>
-    public System.Collections.Generic.List<(string Side, int Level, double NewQtyRatio, int RepeatCount, double ReplenishRatio, double Confidence)> Iceberg = new();
+    /// <summary>冰山订单异常：(方向, 档位, 挂单量, 重复次数, 置信度, 风险) 异常冰山订单列表。</summary>
+    public System.Collections.Generic.List<(string Side, int Level, double OrderQty, int RepCount, double Confidence, double Risk)> Iceberg = new();
     
-    /// <summary>止损狙杀异常：(信号类型, 中枢偏离, 快返回, 淤积, 冲尾, 置信度) 异常止损狙杀列表。</summary>
-    public System.Collections.Generic.List<(int SignalType, double Deviation, double QuickReturn, double Accumulation, double TailRatio, int Confidence)> StopHunt = new();
+    /// <summary>止损狙杀异常：(快照位置, 价格下跌%, 量能比, 置信度, 风险, 反弹 0/1) 异常止损狙杀列表。</summary>
+    public System.Collections.Generic.List<(int Idx, double PriceDrop, double VolRate, double Conf, double Risk, int Rebound)> StopHunt = new();
 
     // [综合评估]
 

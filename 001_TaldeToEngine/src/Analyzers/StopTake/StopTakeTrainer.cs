@@ -129,17 +129,17 @@ public static class StopTakeTrainer
                 var positiveRatio = (double)positiveCount / opEffect.Length * 100.0;
 
                 rows.Add(new StopTakeRow(
-                    Volatility: volatility,
-                    StopPct: Stat.RoundNp(optPts, 2),
-                    TakePct: Stat.RoundNp(optEx, 2),
-                    AvgReturnPct: Stat.RoundNp(Stat.Mean(opEffect), 2),
-                    MaxReturnPct: Stat.RoundNp(opEffect.Max(), 2),
-                    MinReturnPct: Stat.RoundNp(opEffect.Min(), 2),
-                    StdReturnPct: Stat.RoundNp(opEffectStd, 2),
-                    SuccessRatePct: Stat.RoundNp(positiveRatio, 2),
-                    TriggerCount: opEffect.Length,
-                    Confidence: confidence,
-                    Date: (long)previousDateDouble));
+                    VolatilityLevel: volatility,
+                    LevelStop: Stat.RoundNp(optPts, 2),
+                    LevelTake: Stat.RoundNp(optEx, 2),
+                    AvgReturn: Stat.RoundNp(Stat.Mean(opEffect), 2),
+                    MaxReturn: Stat.RoundNp(opEffect.Max(), 2),
+                    MinReturn: Stat.RoundNp(opEffect.Min(), 2),
+                    StdReturn: Stat.RoundNp(opEffectStd, 2),
+                    WinRate: Stat.RoundNp(positiveRatio, 2),
+                    SampleCount: opEffect.Length,
+                    ConfidenceScore: confidence,
+                    LastUpdate: (long)previousDateDouble));
             }
         }
 

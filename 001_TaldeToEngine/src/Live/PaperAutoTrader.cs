@@ -15,23 +15,7 @@ public sealed record PaperZombie(string Symbol, string Kind, string Detail);
 /// </summary>
 public sealed class PaperAutoTrader
 {
-    /// <summary>종목별 초 시계열의 팩터 열 — 녹화 파일과 백테스트가 읽는 영문 이름과 같다.</summary>
-    public static readonly string[] Factors = BuildFactors();
-
-    private static string[] BuildFactors()
-    {
-        var l = new List<string>
-        {
-            "index", "Price", "OpenPrice", "HighPrice", "LowPrice", "ChangePct", "DayAmount", "Strength",
-            "BuyVol", "SellVol", "TradeAmount", "BuyAmt", "SellAmt",
-        };
-        foreach (var side in new[] { "Ask", "Bid", "AskSize", "BidSize" })
-            for (int k = 1; k <= 10; k++) l.Add(side + k);
-        l.AddRange(["TotalAskSize", "TotalBidSize", "InUniverse"]);
-        return l.ToArray();
-    }
-
-    private static readonly FactorIndex Findex = new(Factors);
+    private static readonly FactorIndex Findex = new(FactorNames.Seconds);
     private static readonly TimeZoneInfo Eastern = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
     // Columns summed within a minute; a rewritten second folds only their change.
     private static readonly int[] Summed = [Findex["BuyVol"], Findex["SellVol"], Findex["TradeAmount"], Findex["BuyAmt"], Findex["SellAmt"]];
@@ -339,7 +323,7 @@ public sealed class PaperAutoTrader
     private sealed class SymbolState
     {
         public readonly TickSeries Series;
-        public readonly TickSeries Scratch = new(1, Factors.Length);
+        public readonly TickSeries Scratch = new(1, FactorNames.Seconds.Count);
         public readonly MinuteSeries Minute;
         public readonly StrategyDslContext Context;
         public readonly StrategyDslContext MinuteContext;
@@ -357,7 +341,7 @@ public sealed class PaperAutoTrader
 
         public SymbolState(int maxRows)
         {
-            Series = new TickSeries(maxRows, Factors.Length);
+            Series = new TickSeries(maxRows, FactorNames.Seconds.Count);
             Minute = new MinuteSeries(maxRows / 60 + 2, Findex);
             Context = new StrategyDslContext(Series, Findex, [], [], 2, 1, 1);
             MinuteContext = new StrategyDslContext(Minute.Series, Minute.Findex, [], [], 2, 1, 1);

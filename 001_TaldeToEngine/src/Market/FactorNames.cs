@@ -18,4 +18,23 @@ public static class FactorNames
     public const string AvgStrength = nameof(AvgStrength);
     public const string ChangeAngle = nameof(ChangeAngle);
     public const string LowestPrice = nameof(LowestPrice);
+
+    /// <summary>
+    /// Columns of a one-second series, index first: what the recorder writes, the live trader keeps
+    /// and the strategy language reads. The one-minute file adds CandleOpen, CandleHigh and CandleLow.
+    /// </summary>
+    public static readonly IReadOnlyList<string> Seconds = BuildSeconds();
+
+    private static string[] BuildSeconds()
+    {
+        var l = new List<string>
+        {
+            "index", Price, "OpenPrice", "HighPrice", "LowPrice", ChangePct, DayAmount, Strength,
+            BuyVol, SellVol, "TradeAmount", "BuyAmt", "SellAmt",
+        };
+        foreach (var side in new[] { "Ask", "Bid", "AskSize", "BidSize" })
+            for (int k = 1; k <= 10; k++) l.Add(side + k);
+        l.AddRange(["TotalAskSize", "TotalBidSize", "InUniverse"]);
+        return l.ToArray();
+    }
 }

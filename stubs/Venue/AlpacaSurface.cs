@@ -1,5 +1,4 @@
 // Part of the venue stand-in (stubs/Venue, see Program.cs): it replaces the brokers' real venues.
-using System.Globalization;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -15,8 +14,6 @@ public static class AlpacaSurface
 {
     private const string Account = "alpaca";
 
-    private static string S(double v) => v.ToString(CultureInfo.InvariantCulture);
-
     private static bool Authorized(HttpRequest r) =>
         r.Headers["APCA-API-KEY-ID"].ToString().Length > 0 && r.Headers["APCA-API-SECRET-KEY"].ToString().Length > 0;
 
@@ -25,9 +22,9 @@ public static class AlpacaSurface
 
     private static object Order(VenueOrder o) => new
     {
-        id = o.Id, client_order_id = o.ClientId, symbol = o.Symbol, qty = S(o.Qty), filled_qty = S(o.FilledQty),
-        filled_avg_price = o.FilledQty > 0 ? S(o.AvgPrice) : null, side = o.Buy ? "buy" : "sell",
-        type = o.Market ? "market" : "limit", limit_price = o.Market ? null : S(o.Limit),
+        id = o.Id, client_order_id = o.ClientId, symbol = o.Symbol, qty = Market.Text(o.Qty), filled_qty = Market.Text(o.FilledQty),
+        filled_avg_price = o.FilledQty > 0 ? Market.Text(o.AvgPrice) : null, side = o.Buy ? "buy" : "sell",
+        type = o.Market ? "market" : "limit", limit_price = o.Market ? null : Market.Text(o.Limit),
         status = o.Status == "new" ? "accepted" : o.Status, created_at = o.CreatedUtc.ToString("O"),
     };
 
@@ -37,15 +34,15 @@ public static class AlpacaSurface
         {
             if (!Authorized(r)) return Unauthorized();
             var a = market.Account(Account);
-            return Results.Json(new { id = "venue-alpaca", status = "ACTIVE", currency = "USD", cash = S(a.Cash), equity = S(market.Equity(Account)), buying_power = S(a.Cash) });
+            return Results.Json(new { id = "venue-alpaca", status = "ACTIVE", currency = "USD", cash = Market.Text(a.Cash), equity = Market.Text(market.Equity(Account)), buying_power = Market.Text(a.Cash) });
         });
         app.MapGet("/alpaca/v2/positions", (HttpRequest r) =>
         {
             if (!Authorized(r)) return Unauthorized();
             return Results.Json(market.Account(Account).Positions.Select(p => new
             {
-                symbol = p.Key, qty = S(p.Value.Qty), avg_entry_price = S(p.Value.AvgPrice), side = "long",
-                market_value = S(p.Value.Qty * (market.Book(p.Key)?.Last ?? 0)),
+                symbol = p.Key, qty = Market.Text(p.Value.Qty), avg_entry_price = Market.Text(p.Value.AvgPrice), side = "long",
+                market_value = Market.Text(p.Value.Qty * (market.Book(p.Key)?.Last ?? 0)),
             }).ToList());
         });
         app.MapPost("/alpaca/v2/orders", async (HttpRequest r) =>
@@ -54,7 +51,7 @@ public static class AlpacaSurface
             using var doc = await JsonDocument.ParseAsync(r.Body);
             var b = doc.RootElement;
             string Str(string n) => b.TryGetProperty(n, out var v) ? v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : v.GetRawText() : "";
-            double Num(string n) => double.TryParse(Str(n), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
+            double Num(string n) => Market.Num(Str(n));
             var o = market.Place(Account, Str("symbol"), Str("side") == "buy", Num("qty"), Str("type") == "market", Num("limit_price"), Str("client_order_id"));
             return o.Status == "rejected"
                 ? Results.Json(new { code = 40310000, message = o.Reason }, statusCode: 403)
@@ -72,7 +69,7 @@ public static class AlpacaSurface
                 ws.Post(new
                 {
                     stream = "trade_updates",
-                    data = new { @event = ev, timestamp = DateTime.UtcNow.ToString("O"), price = o.FilledQty > 0 ? S(o.AvgPrice) : null, qty = S(o.FilledQty), order = Order(o) },
+                    data = new { @event = ev, timestamp = DateTime.UtcNow.ToString("O"), price = o.FilledQty > 0 ? Market.Text(o.AvgPrice) : null, qty = Market.Text(o.FilledQty), order = Order(o) },
                 }, binary: true);
             }
             market.OrderChanged += OnOrder;

@@ -103,6 +103,11 @@ public sealed class Market
 
     public IReadOnlyList<string> Symbols => _books.Keys.Order().ToList();
 
+    /// <summary>Numbers as the venues write them in JSON strings, and read back.</summary>
+    public static string Text(double v) => v.ToString(CultureInfo.InvariantCulture);
+
+    public static double Num(string s) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
+
     public SymbolBook? Book(string symbol)
     {
         lock (_lock) return _books.GetValueOrDefault(symbol);

@@ -5,7 +5,7 @@
 using TaldeTo.Venue;
 
 await using var venue = await Venue.StartAsync(VenueOptions.Parse(args));
-Console.WriteLine($"TaldeTo venue stand-in: {venue.Url} ({string.Join(", ", venue.Market.Symbols)})");
+Console.WriteLine($"TaldeTo venue stand-in: {venue.Url}, OpenD on port {venue.OpendPort} ({string.Join(", ", venue.Market.Symbols)})");
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
 await stop.Task;

@@ -49,4 +49,14 @@ public sealed class AlpacaTests
         await broker.ConnectAsync(CancellationToken.None);
         Assert.Equal((ConnectionState.Error, "request is not authorized"), (broker.State, broker.LastReason));
     }
+
+    [Fact]
+    public async Task A_dropped_stream_sets_reconnecting()
+    {
+        var venue = await VenueKit.StartAsync();
+        await using var broker = Broker(venue);
+        await broker.ConnectAsync(CancellationToken.None);
+        await venue.DisposeAsync();
+        await VenueKit.Until(() => broker.State == ConnectionState.Reconnecting, "Reconnecting");
+    }
 }

@@ -11,7 +11,7 @@ public sealed class CryptoBrokerTests
     private static readonly string Csv = Path.Combine(AppContext.BaseDirectory, "data", "crypto.csv");
     private static readonly TickRow[] Rows = Market.ReadCsv(Csv).ToArray();
 
-    private static Task<TaldeTo.Venue.Venue> StartAsync() => TaldeTo.Venue.Venue.StartAsync(new VenueOptions(Csv, 0, Speed: 10, Cash: 1_000_000));
+    private static Task<TaldeTo.Venue.Venue> StartAsync() => VenueKit.StartAsync(Csv, 1_000_000);
 
     private static bool IsRow(string symbol, double price, double qty, int dir) =>
         Rows.Any(r => r.Symbol == symbol && r.Price == price && r.Size == qty && r.Side == dir);

@@ -35,8 +35,8 @@ public partial class App : Application
             return;
         }
 
-        // Headless mode passes showWindow false, so a failed licence is only reported to stderr.
-        var (ok, reason) = await LicenseGate.EnsureAsync(Server.Settings, showWindow: !headless);
+        // Headless mode passes interactive false, so a failed licence is only reported to stderr.
+        var (ok, reason) = await LicenseGate.EnsureAsync(Server.Settings, interactive: !headless);
         if (!ok)
         {
             if (!headless) MessageBox.Show("TaldeTo cannot start — " + reason, "TaldeTo License", MessageBoxButton.OK, MessageBoxImage.Error);

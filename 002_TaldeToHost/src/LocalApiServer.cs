@@ -232,6 +232,8 @@ public sealed class LocalApiServer : IAsyncDisposable
             ctx.Response.Headers.CacheControl = "no-cache";
             var client = new SseClient();
             lock (_sseClients) _sseClients.Add(client);
+            // The headers go out now, so the stream is open (EventSource fires onopen) before the first event.
+            await ctx.Response.Body.FlushAsync(ctx.RequestAborted);
             try
             {
                 var quote = client.Quote.Reader;
@@ -342,7 +344,7 @@ public sealed class LocalApiServer : IAsyncDisposable
                 Broadcast(JsonSerializer.Serialize(new { type = "guard", kind = "info", message = "구독할 종목이 없습니다 — 설정에서 유니버스 종목을 직접 지정하세요 (이 브로커는 자동 스캐너 미지원)" }));
             }
             EnsureRecording(broker);
-            var market = (brokerId == "binance" || brokerId == "coinbase") ? PaperMarket.Crypto : PaperMarket.Stock;
+            var market = (brokerId == "binance" || brokerId == "coinbase") ? PaperMarket.Crypto : PaperMarket.UsStock;
             int assetMin = int.TryParse(_settings.Get("avg_time", "30"), out var atv) ? Math.Max(0, atv) : 30;
             // 최대 참조 구간보다 짧으면 창 전체 평균이 0으로 고정 — 매수·매도 식 중 더 긴 구간을 강제
             assetMin = Math.Max(assetMin, DslWindow.MaxWindow(buy, sell) + 1);

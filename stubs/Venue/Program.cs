@@ -1,7 +1,8 @@
 // Stand-in for the brokers' venues (Alpaca, Binance, Coinbase, the IBKR Client Portal gateway and
 // moomoo OpenD), which cannot be reached from here: one program that replays a CSV of ticks as the
 // market and serves each broker's published protocol subset over it, so TaldeTo's broker clients
-// run for real against it. Start: dotnet run --project stubs/Venue -- --ticks tests/data/ticks.csv --port 5800
+// run for real against it; with --models DIR it also stands in for the model server the ML gates
+// download from. Start: dotnet run --project stubs/Venue -- --ticks tests/data/ticks.csv --port 5800
 using TaldeTo.Venue;
 
 await using var venue = await Venue.StartAsync(VenueOptions.Parse(args));

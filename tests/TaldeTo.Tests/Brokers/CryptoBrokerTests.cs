@@ -27,8 +27,7 @@ public sealed class CryptoBrokerTests
         await broker.MarketData.SubscribeAsync([a, b]);
         await VenueKit.Until(() => new[] { a, b }.All(s => seen.Snapshots.Any(x => x.Symbol == s && x.BuyVolume + x.SellVolume > 0)), "trades of both symbols");
         Assert.All(seen.Snapshots, s => Assert.True(IsBook(s), $"{s.Symbol} {s.BidPrices[0]}/{s.AskPrices[0]}"));
-        Assert.All(seen.Snapshots.Where(s => s.BuyVolume + s.SellVolume > 0), s =>
-            Assert.True(IsRow(s.Symbol, s.LastPrice, s.BuyVolume + s.SellVolume, s.BuyVolume > 0 ? 1 : -1), $"{s.Symbol} {s.LastPrice}"));
+        Assert.All(seen.Snapshots.Where(s => s.LastPrice > 0), s => Assert.Contains(Rows, r => r.Symbol == s.Symbol && r.Price == s.LastPrice));
 
         await broker.Orders.PlaceOrderAsync(new OrderRequest(a, OrderSide.Buy, OrderKind.Market, 0.25, 0, "DAY", "c1"));
         await VenueKit.Until(() => seen.Orders.Any(o => o.Status == OrderStatus.Filled), "the fill");

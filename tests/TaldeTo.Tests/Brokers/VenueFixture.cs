@@ -13,8 +13,8 @@ internal static class VenueKit
     public static readonly string Watchlists = Path.Combine(AppContext.BaseDirectory, "data", "watchlists.json");
 
     /// <summary>A venue on free ports replaying <paramref name="csv"/> (the stock ticks by default) ten times as fast.</summary>
-    public static Task<TaldeTo.Venue.Venue> StartAsync(string? csv = null, double cash = 100_000) =>
-        TaldeTo.Venue.Venue.StartAsync(new VenueOptions(csv ?? Ticks, 0, Speed: 10, Cash: cash, OpendPort: 0, Watchlists: Watchlists));
+    public static Task<TaldeTo.Venue.Venue> StartAsync(string? csv = null, double cash = 100_000, string? models = null) =>
+        TaldeTo.Venue.Venue.StartAsync(new VenueOptions(csv ?? Ticks, 0, Speed: 10, Cash: cash, OpendPort: 0, Watchlists: Watchlists, Models: models));
 
     public static string Ws(this TaldeTo.Venue.Venue v) => "ws" + v.Url["http".Length..];
 

@@ -4,8 +4,9 @@ using TaldeTo.Engine.ML;
 
 namespace TaldeTo.Tests.Engine;
 
-[CollectionDefinition("AutopilotGate", DisableParallelization = true)]
-public sealed class AutopilotGateCollection;
+/// <summary>Tests that touch process-wide state (the deployed ML models, the host's data folder) run alone.</summary>
+[CollectionDefinition("SharedState", DisableParallelization = true)]
+public sealed class SharedStateCollection;
 
 /// <summary>One-tree LightGBM text models, written as the trainer writes them.</summary>
 internal static class Stump
@@ -21,7 +22,7 @@ internal static class Stump
         LightGbmModel.Parse(Text(maxFeature, feature, threshold, left, right));
 }
 
-[Collection("AutopilotGate")]
+[Collection("SharedState")]
 public sealed class TradeSimulatorTests
 {
     private const string BuyAt11 = "if 현재가 >= 11:\n    Buy()\n";

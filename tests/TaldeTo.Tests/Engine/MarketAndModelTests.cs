@@ -59,7 +59,7 @@ public sealed class MarketTests
     }
 }
 
-[Collection("AutopilotGate")]
+[Collection("SharedState")]
 public sealed class ModelTests
 {
     private static readonly string[] TwoTrees =

@@ -5,7 +5,7 @@ using TaldeTo.Engine.ML;
 
 namespace TaldeTo.Tests.Engine;
 
-[Collection("AutopilotGate")]
+[Collection("SharedState")]
 public sealed class PaperAutoTraderTests
 {
     private const string BuyAt11 = "if 현재가 >= 11:\n    Buy()\n";

@@ -1,0 +1,271 @@
+using System.Net;
+using System.Text.Json;
+using TaldeTo.Engine.ML;
+using TaldeTo.Host;
+using TaldeTo.Tests.Brokers;
+using TaldeTo.Tests.Engine;
+
+namespace TaldeTo.Tests.Host;
+
+[Collection("SharedState")]
+public sealed class HostApiTests
+{
+    private const string BuyAlways = "if 현재가 > 0:\n    Buy()\n", SellAtOnce = "if 보유시간 >= 0:\n    Sell()\n";
+
+    private static string Str(JsonElement e, string name) => e.GetProperty(name).GetString() ?? "";
+
+    private static async Task<JsonElement> PollAsync(HostKit kit, string path, Func<JsonElement, bool> done)
+    {
+        for (var t = DateTime.UtcNow; ; await Task.Delay(50))
+        {
+            var state = await kit.GetAsync(path);
+            if (done(state)) return state;
+            if (DateTime.UtcNow - t > TimeSpan.FromSeconds(30)) throw new TimeoutException(path + ": " + state);
+        }
+    }
+
+    [Fact]
+    public async Task Health_token_settings_brokers_and_credentials()
+    {
+        await using var kit = await HostKit.StartAsync();
+        Assert.Equal("ok", Str(await kit.GetAsync("/api/health"), "status"));
+        using (var bare = new HttpClient { BaseAddress = kit.Http.BaseAddress })
+        {
+            Assert.Equal(HttpStatusCode.Unauthorized, (await bare.GetAsync("/api/health")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await bare.GetAsync("/api/health?token=" + kit.Server.SessionToken)).StatusCode);
+        }
+
+        Assert.Equal(1, (await kit.PostAsync("/api/settings", new Dictionary<string, string> { ["top_n"] = "12" })).GetProperty("saved").GetInt32());
+        Assert.Equal("12", Str(await kit.GetAsync("/api/settings"), "top_n"));
+        var brokers = await kit.GetAsync("/api/brokers");
+        Assert.Equal(BrokerRegistry.SupportedIds, brokers.EnumerateArray().Select(b => Str(b, "id")));
+
+        // Secrets go to the protected store and are listed by name only; the rest are plain options.
+        await kit.PostAsync("/api/brokers/alpaca/credentials", kit.Conn("alpaca"));
+        var creds = await kit.GetAsync("/api/brokers/alpaca/credentials");
+        Assert.Equal(["apikey", "secretkey"], creds.GetProperty("secretKeys").EnumerateArray().Select(k => k.GetString()).Order());
+        Assert.Equal(kit.Venue.Url + "/alpaca", Str(creds.GetProperty("fields"), "trade_url"));
+        Assert.False(creds.GetProperty("fields").TryGetProperty("apikey", out _));
+        Assert.DoesNotContain((await kit.GetAsync("/api/settings")).EnumerateObject(), p => p.Name.StartsWith("cred_"));
+        var connected = await kit.PostAsync("/api/brokers/alpaca/connect", new Dictionary<string, string>());
+        Assert.Equal("Connected", Str(connected, "state"));
+    }
+
+    [Fact]
+    public async Task Dsl_validation_reports_line_and_column()
+    {
+        await using var kit = await HostKit.StartAsync();
+        Assert.True((await kit.PostAsync("/api/dsl/validate", new { source = BuyAlways })).GetProperty("ok").GetBoolean());
+        var bad = await kit.PostAsync("/api/dsl/validate", new { source = "x = 1\nif x >:\n    Buy()\n" });
+        Assert.Equal((false, 2, 7), (bad.GetProperty("ok").GetBoolean(), bad.GetProperty("line").GetInt32(), bad.GetProperty("col").GetInt32()));
+        Assert.False((await kit.PostAsync("/api/dsl/validate", new { source = new string('#', 20001) })).GetProperty("ok").GetBoolean());
+    }
+
+    /// <summary>Connect, subscribe, see quote / tick / micro events on the stream, read the account, disconnect.</summary>
+    private static async Task StreamOneAsync(HostKit kit, string id, string symbol, bool ticks)
+    {
+        kit.Events.Clear();
+        await kit.ConnectAsync(id);
+        await kit.PostAsync($"/api/brokers/{id}/subscribe", new[] { symbol });
+        await kit.UntilAsync("quote", e => Str(e, "brokerId") == id && Str(e, "symbol") == symbol);
+        if (ticks) await kit.UntilAsync("tick", e => Str(e, "code") == symbol);
+        await kit.UntilAsync("micro", e => Str(e, "code") == symbol);
+        Assert.True((await kit.GetAsync($"/api/brokers/{id}/account")).GetProperty("cash").GetDouble() > 0);
+        Assert.Equal("Disconnected", Str(await kit.PostAsync($"/api/brokers/{id}/disconnect", new { }), "state"));
+    }
+
+    [Fact]
+    public async Task Each_broker_connects_streams_quotes_ticks_and_micro_and_disconnects()
+    {
+        await using (var kit = await HostKit.StartAsync())
+        {
+            await kit.StreamAsync();
+            await StreamOneAsync(kit, "alpaca", "AAPL", true);
+            await StreamOneAsync(kit, "ibkr", "MSFT", true);
+            await StreamOneAsync(kit, "moomoo", "AAPL", true);
+        }
+        await using (var kit = await HostKit.StartAsync(HostKit.CryptoCsv))
+        {
+            await kit.StreamAsync();
+            await StreamOneAsync(kit, "binance", "BTCUSDT", false);
+            await StreamOneAsync(kit, "coinbase", "BTC-USD", true);
+        }
+    }
+
+    [Fact]
+    public async Task Moomoo_watchlist_and_universe_scan()
+    {
+        await using var kit = await HostKit.StartAsync(null, null, ("scan", "vol"), ("min_amt", "0"), ("price_min", "5"), ("price_max", "200"));
+        await kit.StreamAsync();
+        await kit.ConnectAsync("moomoo");
+        Assert.Equal(["Tech", "Apple"], (await kit.GetAsync("/api/brokers/moomoo/watchlist")).GetProperty("groups").EnumerateArray().Select(g => g.GetString()));
+        Assert.Equal(["AAPL", "MSFT"], (await kit.GetAsync("/api/brokers/moomoo/watchlist?group=Tech")).GetProperty("symbols").EnumerateArray().Select(g => g.GetString()));
+
+        var start = await kit.PostAsync("/api/paper/start", new { broker = "moomoo", buy = "if 현재가 < 0:\n    Buy()\n", sell = "pass\n", betting = 1000 });
+        Assert.Equal("vol", Str(start, "scan"));
+        await kit.UntilAsync("universe", e => e.GetProperty("symbols").EnumerateArray().Select(s => s.GetString()).SequenceEqual(["AAPL"]));
+        await kit.UntilAsync("quote", e => Str(e, "symbol") == "AAPL");
+        await kit.PostAsync("/api/paper/stop", new { });
+    }
+
+    [Fact]
+    public async Task Paper_trading_journal_and_the_guardian()
+    {
+        await using var kit = await HostKit.StartAsync(null, null, ("streak_on", "true"), ("streak_n", "1"), ("order_preset", "s1"));
+        await kit.PostAsync("/api/trades/reset", new { });
+        await kit.StreamAsync();
+        await kit.ConnectAsync("alpaca");
+        object Session(string buy) => new { broker = "alpaca", symbols = new[] { "AAPL" }, buy, sell = SellAtOnce, betting = 1000 };
+
+        // A round trip at the spread loses, so a streak of one blocks entries.
+        var start = await kit.PostAsync("/api/paper/start", Session(BuyAlways));
+        Assert.True(start.GetProperty("started").GetBoolean());
+        await kit.UntilAsync("paperTrade", e => Str(e, "Side") == "SELL");
+        await kit.UntilAsync("guard", e => Str(e, "kind") == "entriesBlocked");
+        var state = await kit.GetAsync("/api/paper/state");
+        Assert.True(state.GetProperty("running").GetBoolean() && state.GetProperty("tradeCount").GetInt32() >= 2);
+        await kit.PostAsync("/api/paper/stop", new { });
+        Assert.False((await kit.GetAsync("/api/paper/state")).GetProperty("running").GetBoolean());
+
+        var trades = await kit.GetAsync("/api/trades?mode=paper");
+        Assert.True(trades.GetArrayLength() >= 2);
+        Assert.Equal(("paper", "s1", "alpaca", "AAPL"), (Str(trades[0], "mode"), Str(trades[0], "strategy"), Str(trades[0], "broker"), Str(trades[0], "symbol")));
+        Assert.True(trades[0].GetProperty("id").GetInt64() > trades[1].GetProperty("id").GetInt64());
+        Assert.Equal(0, (await kit.GetAsync("/api/trades?mode=live")).GetArrayLength());
+        var day = (await kit.GetAsync("/api/trades/daily")).EnumerateArray().Single();
+        Assert.True(day.GetProperty("losses").GetInt32() >= 1 && day.GetProperty("trades").GetInt32() >= 2);
+        var summary = await kit.GetAsync("/api/trades/summary");
+        Assert.True(summary.GetProperty("profit").GetDouble() < 0 && summary.GetProperty("worst").GetDouble() < 0);
+        Assert.Equal("s1", Str((await kit.GetAsync("/api/trades/strategies")).EnumerateArray().Single(), "strategy"));
+
+        // The daily loss limit stops and liquidates.
+        await kit.PostAsync("/api/settings", new Dictionary<string, string> { ["streak_on"] = "false", ["loss_on"] = "true", ["loss_pct"] = "0.001" });
+        await kit.PostAsync("/api/paper/start", Session(BuyAlways));
+        await kit.UntilAsync("guard", e => Str(e, "kind") == "stopped" && Str(e, "reason").Contains("손절"));
+        Assert.False((await kit.GetAsync("/api/paper/state")).GetProperty("running").GetBoolean());
+
+        // kill_disc: a disconnect blocks new entries.
+        await kit.PostAsync("/api/settings", new Dictionary<string, string> { ["loss_on"] = "false" });
+        kit.Events.Clear();
+        await kit.PostAsync("/api/paper/start", Session("if 현재가 < 0:\n    Buy()\n"));
+        await kit.PostAsync("/api/brokers/alpaca/disconnect", new { });
+        await kit.UntilAsync("guard", e => Str(e, "kind") == "entriesBlocked" && Str(e, "message").Contains("kill_disc"));
+
+        Assert.True((await kit.PostAsync("/api/trades/reset", new { })).GetProperty("deleted").GetInt32() >= 4);
+        Assert.Equal(0, (await kit.GetAsync("/api/trades")).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task Live_routing_needs_arming_and_then_reaches_the_venue()
+    {
+        await using var kit = await HostKit.StartAsync();
+        await kit.StreamAsync();
+        await kit.ConnectAsync("alpaca");
+        object Session() => new { broker = "alpaca", symbols = new[] { "AAPL" }, buy = BuyAlways, sell = "pass\n", betting = 1000, routeOrders = true };
+
+        Assert.False((await kit.PostAsync("/api/paper/start", Session())).GetProperty("routeOrders").GetBoolean());
+        await kit.UntilAsync("guard", e => Str(e, "message").Contains("차단"));
+        await kit.PostAsync("/api/paper/stop", new { });
+
+        await kit.PostAsync("/api/settings", new Dictionary<string, string> { ["live_routing_armed"] = "true" });
+        Assert.True((await kit.PostAsync("/api/paper/start", Session())).GetProperty("routeOrders").GetBoolean());
+        await kit.UntilAsync("orderUpdate", e => Str(e, "Symbol") == "AAPL");
+        await kit.PostAsync("/api/paper/stop", new { });
+        var trades = await kit.GetAsync("/api/trades?mode=live");
+        Assert.Equal("BUY", Str(trades[0], "side"));
+    }
+
+    [Fact]
+    public async Task Recording_history_backtest_and_optimization()
+    {
+        var recordDir = Path.Combine(SettingsStore.DataRoot, "record");
+        if (Directory.Exists(recordDir)) Directory.Delete(recordDir, true);
+        await using var kit = await HostKit.StartAsync();
+        await kit.ConnectAsync("alpaca");
+
+        var rec = await kit.PostAsync("/api/record/start", new { broker = "alpaca", symbols = new[] { "AAPL", "MSFT" } });
+        Assert.True(rec.GetProperty("recording").GetBoolean());
+        await PollAsync(kit, "/api/record/state", s => s.GetProperty("summary").GetProperty("rows1s").GetInt32() >= 6);
+        var history = (await kit.GetAsync("/api/history?symbol=AAPL")).GetProperty("rows");
+        Assert.True(history.GetArrayLength() >= 1 && history[0].GetProperty("c").GetDouble() > 100);
+        Assert.True((await kit.GetAsync("/api/history?symbol=AAPL&res=1m")).GetProperty("rows").GetArrayLength() >= 1);
+        await kit.GetAsync("/api/history?symbol=A%27B", HttpStatusCode.BadRequest);
+        Assert.True((await kit.PostAsync("/api/record/stop", new { })).GetProperty("stopped").GetBoolean());
+
+        var data = await kit.GetAsync("/api/backtest/data");
+        var file = data.EnumerateArray().Single(f => Str(f, "resolution") == "1s");
+        Assert.Equal(["AAPL", "MSFT"], file.GetProperty("symbols").EnumerateArray().Select(s => s.GetString()));
+        var name = Str(file, "name");
+
+        await kit.PostAsync("/api/backtest/run", new { files = new[] { name }, buy = "x = (", sell = "pass\n" }, HttpStatusCode.BadRequest);
+        Assert.True((await kit.PostAsync("/api/backtest/run", new { files = new[] { name }, buy = BuyAlways, sell = "pass\n", avgTime = 1, betting = 1000 }))
+            .GetProperty("started").GetBoolean());
+        var state = await PollAsync(kit, "/api/backtest/state", s => !s.GetProperty("running").GetBoolean());
+        Assert.Equal((JsonValueKind.Null, 2), (state.GetProperty("error").ValueKind, state.GetProperty("symbolsDone").GetInt32()));
+        var result = await kit.GetAsync("/api/backtest/result");
+        Assert.Equal(2, result.GetProperty("totals").GetProperty("trades").GetInt32());   // each symbol closed at the end of its data
+        Assert.Equal(2, result.GetProperty("curve").GetArrayLength());
+        Assert.Equal(name, Str(result.GetProperty("trades")[0], "file"));
+        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var chart = await kit.GetAsync($"/api/backtest/chart?file={name}&symbol=AAPL&from={now - 3600}&to={now + 60}");
+        Assert.True(chart.GetProperty("rows").GetArrayLength() >= 1);
+        await kit.GetAsync($"/api/backtest/chart?file=../x&symbol=AAPL&from=0&to=1", HttpStatusCode.BadRequest);
+        await kit.PostAsync("/api/backtest/cancel", new { });
+
+        // Optimisation: x = 0 buys everything, 500 and 1000 nothing.
+        object Opti(string[] files, string method, string mode, int maxTrials = 0) => new
+        {
+            files, buy = "if 현재가 > x:\n    Buy()\n", sell = "pass\n", vars = "x = 0, 1000, 500", method, objective = "tg", mode,
+            maxTrials, trainDays = 1, testDays = 1, betting = 1000,
+        };
+        async Task<JsonElement> OptimizeAsync(object request)
+        {
+            await kit.PostAsync("/api/optimize/run", request);
+            return await PollAsync(kit, "/api/optimize/state", s => !s.GetProperty("running").GetBoolean());
+        }
+        var grid = await OptimizeAsync(Opti([name], "grid", "optimize"));
+        Assert.Equal((3, 3), (grid.GetProperty("done").GetInt32(), grid.GetProperty("leading").GetArrayLength()));
+        Assert.Equal(JsonValueKind.Null, grid.GetProperty("error").ValueKind);
+        Assert.Equal(grid.GetProperty("leading")[0].GetProperty("score").GetDouble(), grid.GetProperty("best").GetProperty("score").GetDouble());
+        Assert.Equal(2, (await OptimizeAsync(Opti([name], "random", "optimize", 2))).GetProperty("done").GetInt32());
+
+        File.Copy(Path.Combine(recordDir, name), Path.Combine(recordDir, "stock_1s_20200101.db"));
+        var wf = await OptimizeAsync(Opti([name, "stock_1s_20200101.db"], "grid", "walkforward"));
+        var window = wf.GetProperty("windows").EnumerateArray().Single();
+        Assert.Equal(["stock_1s_20200101.db"], window.GetProperty("train").EnumerateArray().Select(f => f.GetString()));
+        Assert.Equal(JsonValueKind.Number, window.GetProperty("testScore").ValueKind);
+        Assert.Contains("foo", Str(await kit.PostAsync("/api/optimize/run", Opti([name], "foo", "optimize"), HttpStatusCode.BadRequest), "error"));
+    }
+
+    [Fact]
+    public async Task Ml_gate_model_is_downloaded_from_the_model_server_or_refused()
+    {
+        var models = Directory.CreateTempSubdirectory("models");
+        File.WriteAllLines(Path.Combine(models.FullName, "entry_mfe26.txt"), Stump.Text(25, 5, 150, -5, 5));
+        AutopilotGate.Reload();
+        try
+        {
+            foreach (var served in new[] { false, true })
+            {
+                await using var kit = await HostKit.StartAsync(null, served ? models.FullName : null, ("model_ml_entry", "true"));
+                await kit.PostAsync("/api/settings", new Dictionary<string, string> { ["model_server_url"] = kit.Venue.Url + "/models" });
+                await kit.ConnectAsync("alpaca");
+                var body = new { broker = "alpaca", symbols = new[] { "AAPL" }, buy = BuyAlways, sell = "pass\n", betting = 1000 };
+                if (!served)
+                {
+                    Assert.Contains("ML", Str(await kit.PostAsync("/api/paper/start", body, HttpStatusCode.BadRequest), "error"));
+                    Assert.Null(AutopilotGate.TryLoadEntry());
+                    continue;
+                }
+                Assert.True((await kit.PostAsync("/api/paper/start", body)).GetProperty("started").GetBoolean());
+                Assert.NotNull(AutopilotGate.TryLoadEntry());
+                await kit.PostAsync("/api/paper/stop", new { });
+            }
+        }
+        finally
+        {
+            AutopilotGate.Reload();
+            models.Delete(true);
+        }
+    }
+}

@@ -52,6 +52,19 @@ public sealed class HostApiTests
     }
 
     [Fact]
+    public async Task The_page_is_served_without_a_token_and_never_cached()
+    {
+        await using var kit = await HostKit.StartAsync();
+        using var bare = new HttpClient { BaseAddress = kit.Http.BaseAddress };
+        using var res = await bare.GetAsync("/");
+        Assert.Equal(HttpStatusCode.OK, res.StatusCode);
+        Assert.Equal("no-store", res.Headers.CacheControl?.ToString());
+        var html = await res.Content.ReadAsStringAsync();
+        Assert.Contains("window.__TaldeTo_TOKEN__", html);
+        Assert.Contains("/api/stream/quotes?token=", html);
+    }
+
+    [Fact]
     public async Task Dsl_validation_reports_line_and_column()
     {
         await using var kit = await HostKit.StartAsync();

@@ -14,15 +14,32 @@ public sealed class WebSocketStream(Uri uri, Func<Task> onOpen, Action<string> o
     Action<string>? onDropped = null, Action? onRestored = null)
 {
     private readonly SemaphoreSlim _sendLock = new(1, 1);
+    private readonly SemaphoreSlim _gate = new(1, 1);
     private ClientWebSocket? _ws;
     private CancellationTokenSource? _cts;
     private Task? _loop;
+
+    /// <summary>True from a connect until CloseAsync.</summary>
+    public bool IsOpen => _loop != null;
 
     public async Task ConnectAsync(CancellationToken ct)
     {
         _cts = new CancellationTokenSource();
         await OpenAsync(ct);
         _loop = Task.Run(() => ReceiveLoopAsync(_cts.Token));
+    }
+
+    /// <summary>Connects unless already open; true when this call opened it, so onOpen has sent everything already.</summary>
+    public async Task<bool> OpenOnceAsync(CancellationToken ct)
+    {
+        await _gate.WaitAsync(ct);
+        try
+        {
+            if (IsOpen) return false;
+            await ConnectAsync(ct);
+            return true;
+        }
+        finally { _gate.Release(); }
     }
 
     private async Task OpenAsync(CancellationToken ct)
@@ -86,15 +103,21 @@ public sealed class WebSocketStream(Uri uri, Func<Task> onOpen, Action<string> o
 
     public async Task CloseAsync()
     {
-        _cts?.Cancel();
-        var ws = _ws;
-        if (ws?.State == WebSocketState.Open)
+        await _gate.WaitAsync();
+        try
         {
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-            try { await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", timeout.Token); } catch (Exception) { }
+            _cts?.Cancel();
+            var ws = _ws;
+            if (ws?.State == WebSocketState.Open)
+            {
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+                try { await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", timeout.Token); } catch (Exception) { }
+            }
+            ws?.Dispose();
+            if (_loop != null) await _loop;
+            (_ws, _loop) = (null, null);
         }
-        ws?.Dispose();
-        if (_loop != null) await _loop;
+        finally { _gate.Release(); }
     }
 }
 
@@ -127,4 +150,18 @@ public static class Wire
     }
 
     public static string Text(double v) => v.ToString(CultureInfo.InvariantCulture);
+
+    /// <summary>A venue's own words for a refusal: the JSON <paramref name="field"/> of its body (or of its error_response), else the status line.</summary>
+    public static async Task<string> ReasonAsync(HttpResponseMessage res, string field)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync());
+            var root = doc.RootElement;
+            if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("error_response", out var inner)) root = inner;
+            if (root.ValueKind == JsonValueKind.Object && Str(root, field) is { Length: > 0 } reason) return reason;
+        }
+        catch (JsonException) { }
+        return $"HTTP {(int)res.StatusCode} {res.ReasonPhrase}";
+    }
 }

@@ -40,7 +40,7 @@ public sealed class AlpacaBroker : BrokerBase, IOrders, IAccount
         try
         {
             using (var res = await _http.GetAsync(_tradeUrl + "/v2/account", ct))
-                if (!res.IsSuccessStatusCode) { SetState(ConnectionState.Error, await ReasonAsync(res)); return; }
+                if (!res.IsSuccessStatusCode) { SetState(ConnectionState.Error, await Wire.ReasonAsync(res, "message")); return; }
             var streamUrl = new UriBuilder(_tradeUrl + "/stream");
             streamUrl.Scheme = streamUrl.Scheme == "https" ? "wss" : "ws";
             _updates = new WebSocketStream(streamUrl.Uri, OpenUpdatesAsync, OnUpdate,
@@ -96,7 +96,7 @@ public sealed class AlpacaBroker : BrokerBase, IOrders, IAccount
         };
         if (r.Kind == OrderKind.Limit) body["limit_price"] = Wire.Text(r.Price);
         using var res = await _http.PostAsJsonAsync(_tradeUrl + "/v2/orders", body);
-        if (!res.IsSuccessStatusCode) throw new InvalidOperationException("Alpaca 주문 거부: " + await ReasonAsync(res));
+        if (!res.IsSuccessStatusCode) throw new InvalidOperationException("Alpaca 주문 거부: " + await Wire.ReasonAsync(res, "message"));
     }
 
     public async Task<AccountSnapshot> GetAccountAsync()
@@ -107,20 +107,6 @@ public sealed class AlpacaBroker : BrokerBase, IOrders, IAccount
             positions.RootElement.EnumerateArray()
                 .Select(p => new AccountPosition(Wire.Str(p, "symbol"), Wire.Num(p, "qty"), Wire.Num(p, "avg_entry_price")))
                 .ToList());
-    }
-
-    /// <summary>The venue's own words for a refusal: its JSON "message", else the status line.</summary>
-    private static async Task<string> ReasonAsync(HttpResponseMessage res)
-    {
-        var text = await res.Content.ReadAsStringAsync();
-        try
-        {
-            using var doc = JsonDocument.Parse(text);
-            var message = Wire.Str(doc.RootElement, "message");
-            if (message.Length > 0) return message;
-        }
-        catch (JsonException) { }
-        return $"HTTP {(int)res.StatusCode} {res.ReasonPhrase}";
     }
 
     public override async Task DisconnectAsync()
@@ -138,17 +124,18 @@ public sealed class AlpacaBroker : BrokerBase, IOrders, IAccount
 /// </summary>
 public sealed class AlpacaMarketData : IMarketData
 {
-    private readonly Uri _uri;
     private readonly string _key, _secret;
     private readonly Action<ConnectionState, string> _setState;
     private readonly SnapshotBuilder _builder = new();
     private readonly HashSet<string> _symbols = new(StringComparer.OrdinalIgnoreCase);
-    private readonly SemaphoreSlim _gate = new(1, 1);
-    private WebSocketStream? _ws;
+    private readonly WebSocketStream _ws;
 
     internal AlpacaMarketData(Uri uri, string key, string secret, Action<ConnectionState, string> setState)
     {
-        (_uri, _key, _secret, _setState) = (uri, key, secret, setState);
+        (_key, _secret) = (key, secret);
+        _ws = new WebSocketStream(uri, OpenAsync, OnMessage,
+            reason => setState(ConnectionState.Reconnecting, reason), () => setState(ConnectionState.Connected, "재연결"));
+        _setState = setState;
     }
 
     public event Action<TickSnapshot>? SnapshotReceived;
@@ -159,32 +146,20 @@ public sealed class AlpacaMarketData : IMarketData
     public async Task SubscribeAsync(IEnumerable<string> symbols, CancellationToken ct = default)
     {
         var list = symbols.ToList();
-        await _gate.WaitAsync(ct);
-        try
-        {
-            lock (_symbols) _symbols.UnionWith(list);
-            if (_ws == null)
-            {
-                var ws = new WebSocketStream(_uri, OpenAsync, OnMessage,
-                    reason => _setState(ConnectionState.Reconnecting, reason), () => _setState(ConnectionState.Connected, "재연결"));
-                _ws = ws;
-                await ws.ConnectAsync(ct);
-            }
-            else await _ws.SendAsync(new { action = "subscribe", trades = list, quotes = list });
-        }
-        finally { _gate.Release(); }
+        lock (_symbols) _symbols.UnionWith(list);
+        if (!await _ws.OpenOnceAsync(ct)) await _ws.SendAsync(new { action = "subscribe", trades = list, quotes = list });
     }
 
     public async Task UnsubscribeAsync(IEnumerable<string> symbols, CancellationToken ct = default)
     {
         var list = symbols.ToList();
         lock (_symbols) _symbols.ExceptWith(list);
-        if (_ws != null) await _ws.SendAsync(new { action = "unsubscribe", trades = list, quotes = list });
+        if (_ws.IsOpen) await _ws.SendAsync(new { action = "unsubscribe", trades = list, quotes = list });
     }
 
     private async Task OpenAsync()
     {
-        await _ws!.SendAsync(new { action = "auth", key = _key, secret = _secret });
+        await _ws.SendAsync(new { action = "auth", key = _key, secret = _secret });
         string[] all;
         lock (_symbols) all = _symbols.ToArray();
         if (all.Length > 0) await _ws.SendAsync(new { action = "subscribe", trades = all, quotes = all });
@@ -215,14 +190,5 @@ public sealed class AlpacaMarketData : IMarketData
         }
     }
 
-    internal async Task CloseAsync()
-    {
-        await _gate.WaitAsync();
-        try
-        {
-            if (_ws != null) await _ws.CloseAsync();
-            _ws = null;
-        }
-        finally { _gate.Release(); }
-    }
+    internal Task CloseAsync() => _ws.CloseAsync();
 }

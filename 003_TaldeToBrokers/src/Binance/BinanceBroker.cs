@@ -15,12 +15,10 @@ public sealed class BinanceBroker : BrokerBase, IMarketData, IOrders, IAccount
     private const string Quote = "USDT";
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(10) };
     private readonly string _rest, _key, _secret;
-    private readonly Uri _streamUri;
     private readonly SnapshotBuilder _builder = new();
     private readonly Dictionary<string, string> _symbols = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, double> _last = new(StringComparer.OrdinalIgnoreCase);
-    private readonly SemaphoreSlim _gate = new(1, 1);
-    private WebSocketStream? _ws;
+    private readonly WebSocketStream _ws;
     private int _requestId;
 
     public BinanceBroker(BrokerSettings settings)
@@ -28,7 +26,8 @@ public sealed class BinanceBroker : BrokerBase, IMarketData, IOrders, IAccount
         _key = settings.Get("apikey");
         _secret = settings.Get("secretkey");
         _rest = settings.Get("rest_url", "https://api.binance.com").TrimEnd('/');
-        _streamUri = new Uri(settings.Get("stream_url", "wss://stream.binance.com:9443/stream"));
+        _ws = new WebSocketStream(new Uri(settings.Get("stream_url", "wss://stream.binance.com:9443/stream")), OpenAsync, OnMessage,
+            reason => SetState(ConnectionState.Reconnecting, reason), () => SetState(ConnectionState.Connected, "재연결"));
         _http.DefaultRequestHeaders.Add("X-MBX-APIKEY", _key);
     }
 
@@ -48,7 +47,7 @@ public sealed class BinanceBroker : BrokerBase, IMarketData, IOrders, IAccount
         {
             using var res = await SignedAsync(HttpMethod.Get, "/api/v3/account", "", ct);
             if (res.IsSuccessStatusCode) SetState(ConnectionState.Connected);
-            else SetState(ConnectionState.Error, await ReasonAsync(res));
+            else SetState(ConnectionState.Error, await Wire.ReasonAsync(res, "msg"));
         }
         catch (Exception ex) when (!ct.IsCancellationRequested) { SetState(ConnectionState.Error, ex.Message); }
     }
@@ -61,19 +60,6 @@ public sealed class BinanceBroker : BrokerBase, IMarketData, IOrders, IAccount
         return _http.SendAsync(new HttpRequestMessage(method, $"{_rest}{path}?{q}&signature={sig}"), ct);
     }
 
-    private static async Task<string> ReasonAsync(HttpResponseMessage res)
-    {
-        var text = await res.Content.ReadAsStringAsync();
-        try
-        {
-            using var doc = JsonDocument.Parse(text);
-            var msg = Wire.Str(doc.RootElement, "msg");
-            if (msg.Length > 0) return msg;
-        }
-        catch (JsonException) { }
-        return $"HTTP {(int)res.StatusCode} {res.ReasonPhrase}";
-    }
-
     private static string[] Streams(string symbol)
     {
         var s = symbol.ToLowerInvariant();
@@ -83,31 +69,19 @@ public sealed class BinanceBroker : BrokerBase, IMarketData, IOrders, IAccount
     public async Task SubscribeAsync(IEnumerable<string> symbols, CancellationToken ct = default)
     {
         var list = symbols.ToList();
-        await _gate.WaitAsync(ct);
-        try
-        {
-            lock (_symbols) foreach (var s in list) _symbols[s.ToLowerInvariant()] = s;
-            if (_ws == null)
-            {
-                var ws = new WebSocketStream(_streamUri, OpenAsync, OnMessage,
-                    reason => SetState(ConnectionState.Reconnecting, reason), () => SetState(ConnectionState.Connected, "재연결"));
-                _ws = ws;
-                await ws.ConnectAsync(ct);
-            }
-            else await Send("SUBSCRIBE", list);
-        }
-        finally { _gate.Release(); }
+        lock (_symbols) foreach (var s in list) _symbols[s.ToLowerInvariant()] = s;
+        if (!await _ws.OpenOnceAsync(ct)) await Send("SUBSCRIBE", list);
     }
 
     public async Task UnsubscribeAsync(IEnumerable<string> symbols, CancellationToken ct = default)
     {
         var list = symbols.ToList();
         lock (_symbols) foreach (var s in list) _symbols.Remove(s.ToLowerInvariant());
-        if (_ws != null) await Send("UNSUBSCRIBE", list);
+        if (_ws.IsOpen) await Send("UNSUBSCRIBE", list);
     }
 
     private Task Send(string method, IEnumerable<string> symbols) =>
-        _ws!.SendAsync(new { method, @params = symbols.SelectMany(Streams).ToArray(), id = Interlocked.Increment(ref _requestId) });
+        _ws.SendAsync(new { method, @params = symbols.SelectMany(Streams).ToArray(), id = Interlocked.Increment(ref _requestId) });
 
     private Task OpenAsync()
     {
@@ -157,7 +131,7 @@ public sealed class BinanceBroker : BrokerBase, IMarketData, IOrders, IAccount
             + (r.Kind == OrderKind.Limit ? $"&timeInForce=GTC&price={Wire.Text(r.Price)}" : "")
             + $"&newClientOrderId={Uri.EscapeDataString(r.ClientOrderId.Length > 0 ? r.ClientOrderId : Guid.NewGuid().ToString("N"))}";
         using var res = await SignedAsync(HttpMethod.Post, "/api/v3/order", q);
-        if (!res.IsSuccessStatusCode) throw new InvalidOperationException("Binance 주문 거부: " + await ReasonAsync(res));
+        if (!res.IsSuccessStatusCode) throw new InvalidOperationException("Binance 주문 거부: " + await Wire.ReasonAsync(res, "msg"));
         using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync());
         var o = doc.RootElement;
         double executed = Wire.Num(o, "executedQty");
@@ -177,7 +151,7 @@ public sealed class BinanceBroker : BrokerBase, IMarketData, IOrders, IAccount
     public async Task<AccountSnapshot> GetAccountAsync()
     {
         using var res = await SignedAsync(HttpMethod.Get, "/api/v3/account", "");
-        if (!res.IsSuccessStatusCode) throw new InvalidOperationException(await ReasonAsync(res));
+        if (!res.IsSuccessStatusCode) throw new InvalidOperationException(await Wire.ReasonAsync(res, "msg"));
         using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync());
         double cash = 0;
         var positions = new List<AccountPosition>();
@@ -195,13 +169,7 @@ public sealed class BinanceBroker : BrokerBase, IMarketData, IOrders, IAccount
 
     public override async Task DisconnectAsync()
     {
-        await _gate.WaitAsync();
-        try
-        {
-            if (_ws != null) await _ws.CloseAsync();
-            _ws = null;
-        }
-        finally { _gate.Release(); }
+        await _ws.CloseAsync();
         if (State != ConnectionState.Disconnected) SetState(ConnectionState.Disconnected);
     }
 }

@@ -17,21 +17,20 @@ public sealed class CoinbaseBroker : BrokerBase, IMarketData, IOrders, IAccount
     private static readonly string[] Channels = ["ticker", "level2", "market_trades"];
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(10) };
     private readonly string _rest, _keyName, _privateKey;
-    private readonly Uri _streamUri;
     private readonly SnapshotBuilder _builder = new();
     private readonly HashSet<string> _products = new(StringComparer.OrdinalIgnoreCase);
     // Level-2 books per product (price -> size) as the snapshot and its updates leave them.
     private readonly Dictionary<string, (SortedDictionary<double, double> Bids, SortedDictionary<double, double> Asks)> _books = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, double> _last = new(StringComparer.OrdinalIgnoreCase);
-    private readonly SemaphoreSlim _gate = new(1, 1);
-    private WebSocketStream? _ws;
+    private readonly WebSocketStream _ws;
 
     public CoinbaseBroker(BrokerSettings settings)
     {
         _keyName = settings.Get("apikey");
         _privateKey = settings.Get("privatekey").Replace("\\n", "\n");
         _rest = settings.Get("rest_url", "https://api.coinbase.com").TrimEnd('/');
-        _streamUri = new Uri(settings.Get("stream_url", "wss://advanced-trade-ws.coinbase.com"));
+        _ws = new WebSocketStream(new Uri(settings.Get("stream_url", "wss://advanced-trade-ws.coinbase.com")), OpenAsync, OnMessage,
+            reason => SetState(ConnectionState.Reconnecting, reason), () => SetState(ConnectionState.Connected, "재연결"));
     }
 
     public override string Id => "coinbase";
@@ -53,7 +52,7 @@ public sealed class CoinbaseBroker : BrokerBase, IMarketData, IOrders, IAccount
         {
             using var res = await SendAsync(HttpMethod.Get, "/api/v3/brokerage/accounts", null, ct);
             if (res.IsSuccessStatusCode) SetState(ConnectionState.Connected);
-            else SetState(ConnectionState.Error, await ReasonAsync(res));
+            else SetState(ConnectionState.Error, await Wire.ReasonAsync(res, "message"));
         }
         catch (Exception ex) when (!ct.IsCancellationRequested) { SetState(ConnectionState.Error, ex.Message); }
     }
@@ -83,51 +82,24 @@ public sealed class CoinbaseBroker : BrokerBase, IMarketData, IOrders, IAccount
         return _http.SendAsync(req, ct);
     }
 
-    private static async Task<string> ReasonAsync(HttpResponseMessage res)
-    {
-        var text = await res.Content.ReadAsStringAsync();
-        try
-        {
-            using var doc = JsonDocument.Parse(text);
-            var root = doc.RootElement;
-            if (root.TryGetProperty("error_response", out var er)) root = er;
-            var msg = Wire.Str(root, "message");
-            if (msg.Length > 0) return msg;
-        }
-        catch (JsonException) { }
-        return text.Length > 0 ? text.Trim() : $"HTTP {(int)res.StatusCode} {res.ReasonPhrase}";
-    }
-
     public async Task SubscribeAsync(IEnumerable<string> symbols, CancellationToken ct = default)
     {
         var list = symbols.ToList();
-        await _gate.WaitAsync(ct);
-        try
-        {
-            lock (_products) _products.UnionWith(list);
-            if (_ws == null)
-            {
-                var ws = new WebSocketStream(_streamUri, OpenAsync, OnMessage,
-                    reason => SetState(ConnectionState.Reconnecting, reason), () => SetState(ConnectionState.Connected, "재연결"));
-                _ws = ws;
-                await ws.ConnectAsync(ct);
-            }
-            else await Send("subscribe", list);
-        }
-        finally { _gate.Release(); }
+        lock (_products) _products.UnionWith(list);
+        if (!await _ws.OpenOnceAsync(ct)) await Send("subscribe", list);
     }
 
     public async Task UnsubscribeAsync(IEnumerable<string> symbols, CancellationToken ct = default)
     {
         var list = symbols.ToList();
         lock (_products) _products.ExceptWith(list);
-        if (_ws != null) await Send("unsubscribe", list);
+        if (_ws.IsOpen) await Send("unsubscribe", list);
     }
 
     /// <summary>One message per channel, as the feed takes them.</summary>
     private async Task Send(string type, IReadOnlyCollection<string> products)
     {
-        foreach (var channel in Channels) await _ws!.SendAsync(new { type, product_ids = products, channel });
+        foreach (var channel in Channels) await _ws.SendAsync(new { type, product_ids = products, channel });
     }
 
     private Task OpenAsync()
@@ -227,7 +199,7 @@ public sealed class CoinbaseBroker : BrokerBase, IMarketData, IOrders, IAccount
     public async Task<AccountSnapshot> GetAccountAsync()
     {
         using var res = await SendAsync(HttpMethod.Get, "/api/v3/brokerage/accounts", null);
-        if (!res.IsSuccessStatusCode) throw new InvalidOperationException(await ReasonAsync(res));
+        if (!res.IsSuccessStatusCode) throw new InvalidOperationException(await Wire.ReasonAsync(res, "message"));
         using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync());
         double cash = 0;
         var positions = new List<AccountPosition>();
@@ -245,13 +217,7 @@ public sealed class CoinbaseBroker : BrokerBase, IMarketData, IOrders, IAccount
 
     public override async Task DisconnectAsync()
     {
-        await _gate.WaitAsync();
-        try
-        {
-            if (_ws != null) await _ws.CloseAsync();
-            _ws = null;
-        }
-        finally { _gate.Release(); }
+        await _ws.CloseAsync();
         if (State != ConnectionState.Disconnected) SetState(ConnectionState.Disconnected);
     }
 }

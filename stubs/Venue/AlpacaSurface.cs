@@ -17,6 +17,10 @@ public static class AlpacaSurface
     private static bool Authorized(HttpRequest r) =>
         r.Headers["APCA-API-KEY-ID"].ToString().Length > 0 && r.Headers["APCA-API-SECRET-KEY"].ToString().Length > 0;
 
+    /// <summary>A stream's auth message carries a key and a secret.</summary>
+    private static bool KeyAndSecret(JsonElement m) =>
+        m.TryGetProperty("key", out var k) && k.GetString()?.Length > 0 && m.TryGetProperty("secret", out var s) && s.GetString()?.Length > 0;
+
     private static IResult Unauthorized() =>
         Results.Json(new { code = 40110000, message = "request is not authorized" }, statusCode: 401);
 
@@ -82,7 +86,7 @@ public static class AlpacaSurface
                     var action = m.GetProperty("action").GetString();
                     if (action == "auth")
                     {
-                        authed = m.TryGetProperty("key", out var k) && k.GetString()?.Length > 0 && m.TryGetProperty("secret", out var s) && s.GetString()?.Length > 0;
+                        authed = KeyAndSecret(m);
                         await ws.SendAsync(new { stream = "authorization", data = new { action = "authenticate", status = authed ? "authorized" : "unauthorized" } }, true);
                     }
                     else if (action == "listen" && authed)
@@ -124,7 +128,7 @@ public static class AlpacaSurface
                     var action = m.GetProperty("action").GetString();
                     if (action == "auth")
                     {
-                        authed = m.TryGetProperty("key", out var k) && k.GetString()?.Length > 0 && m.TryGetProperty("secret", out var s) && s.GetString()?.Length > 0;
+                        authed = KeyAndSecret(m);
                         await ws.SendAsync(authed ? new object[] { new { T = "success", msg = "authenticated" } } : [new { T = "error", code = 402, msg = "auth failed" }]);
                         return;
                     }

@@ -19,6 +19,10 @@ public sealed class PaperAutoTrader
     private static readonly TimeZoneInfo Eastern = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
     // Columns summed within a minute; a rewritten second folds only their change.
     private static readonly int[] Summed = [Findex["BuyVol"], Findex["SellVol"], Findex["TradeAmount"], Findex["BuyAmt"], Findex["SellAmt"]];
+    // Book level columns 1..10, looked up once rather than on every quote.
+    private static readonly int[] AskCols = Levels("Ask"), AskSizeCols = Levels("AskSize"), BidCols = Levels("Bid"), BidSizeCols = Levels("BidSize");
+
+    private static int[] Levels(string side) => Enumerable.Range(1, 10).Select(k => Findex[side + k]).ToArray();
 
     private readonly IReadOnlyList<Stmt> _buyProgram;
     private readonly IReadOnlyList<Stmt> _sellProgram;
@@ -115,8 +119,8 @@ public sealed class PaperAutoTrader
             var (bp, bq) = st.BidP is null ? (new[] { bid1 }, new[] { bidQty1 }) : (st.BidP, st.BidQ!);
             for (int k = 0; k < 10; k++)
             {
-                Set($"Ask{k + 1}", k < ap.Length ? ap[k] : 0); Set($"AskSize{k + 1}", k < aq.Length ? aq[k] : 0);
-                Set($"Bid{k + 1}", k < bp.Length ? bp[k] : 0); Set($"BidSize{k + 1}", k < bq.Length ? bq[k] : 0);
+                s.Col(AskCols[k])[row] = k < ap.Length ? ap[k] : 0; s.Col(AskSizeCols[k])[row] = k < aq.Length ? aq[k] : 0;
+                s.Col(BidCols[k])[row] = k < bp.Length ? bp[k] : 0; s.Col(BidSizeCols[k])[row] = k < bq.Length ? bq[k] : 0;
             }
             Set("TotalAskSize", aq.Sum()); Set("TotalBidSize", bq.Sum());
 

@@ -16,6 +16,10 @@ public sealed class TickRecorder : IDisposable
     private static readonly string[] Cols1m = [.. FactorNames.Seconds, "CandleOpen", "CandleHigh", "CandleLow"];
     private static readonly int[] Summed = new[] { "BuyVol", "SellVol", "TradeAmount", "BuyAmt", "SellAmt" }.Select(c => Array.IndexOf(Cols1s, c)).ToArray();
     private static int Col(string name) => Array.IndexOf(Cols1s, name);
+    // Book level columns 1..10, looked up once rather than on every snapshot.
+    private static readonly int[] AskCols = Levels("Ask"), AskSizeCols = Levels("AskSize"), BidCols = Levels("Bid"), BidSizeCols = Levels("BidSize");
+
+    private static int[] Levels(string side) => Enumerable.Range(1, 10).Select(k => Col(side + k)).ToArray();
 
     private readonly object _lock = new();
     private readonly DbFile? _file1s, _file1m;
@@ -97,10 +101,10 @@ public sealed class TickRecorder : IDisposable
         var bids = st.Depth?.Bids ?? s.BidPrices.Zip(s.BidQtys, (p, q) => new BookLevel(p, q)).ToArray();
         for (int k = 0; k < 10; k++)
         {
-            r[Col($"Ask{k + 1}")] = k < asks.Length ? asks[k].Price : 0;
-            r[Col($"AskSize{k + 1}")] = k < asks.Length ? asks[k].Qty : 0;
-            r[Col($"Bid{k + 1}")] = k < bids.Length ? bids[k].Price : 0;
-            r[Col($"BidSize{k + 1}")] = k < bids.Length ? bids[k].Qty : 0;
+            r[AskCols[k]] = k < asks.Length ? asks[k].Price : 0;
+            r[AskSizeCols[k]] = k < asks.Length ? asks[k].Qty : 0;
+            r[BidCols[k]] = k < bids.Length ? bids[k].Price : 0;
+            r[BidSizeCols[k]] = k < bids.Length ? bids[k].Qty : 0;
         }
         r[Col("TotalAskSize")] = asks.Sum(l => l.Qty);
         r[Col("TotalBidSize")] = bids.Sum(l => l.Qty);

@@ -13,12 +13,6 @@ public sealed class CryptoBrokerTests
 
     private static Task<TaldeTo.Venue.Venue> StartAsync() => VenueKit.StartAsync(Csv, 1_000_000);
 
-    private static bool IsRow(string symbol, double price, double qty, int dir) =>
-        Rows.Any(r => r.Symbol == symbol && r.Price == price && r.Size == qty && r.Side == dir);
-
-    private static bool IsBook(TickSnapshot s) =>
-        Rows.Any(r => r.Symbol == s.Symbol && r.Bids[0].Price == s.BidPrices[0] && r.Asks[0].Price == s.AskPrices[0]);
-
     /// <summary>Subscribes two symbols, checks what streams in against the CSV, buys one at market and reads the account.</summary>
     private static async Task<(OrderUpdate Fill, AccountSnapshot Account)> TradeAsync(IBroker broker, Seen seen, string a, string b)
     {
@@ -26,7 +20,7 @@ public sealed class CryptoBrokerTests
         Assert.Equal(ConnectionState.Connected, broker.State);
         await broker.MarketData.SubscribeAsync([a, b]);
         await VenueKit.Until(() => new[] { a, b }.All(s => seen.Snapshots.Any(x => x.Symbol == s && x.BuyVolume + x.SellVolume > 0)), "trades of both symbols");
-        Assert.All(seen.Snapshots, s => Assert.True(IsBook(s), $"{s.Symbol} {s.BidPrices[0]}/{s.AskPrices[0]}"));
+        Assert.All(seen.Snapshots, s => Assert.True(VenueKit.IsBook(s, Rows), $"{s.Symbol} {s.BidPrices[0]}/{s.AskPrices[0]}"));
         Assert.All(seen.Snapshots.Where(s => s.LastPrice > 0), s => Assert.Contains(Rows, r => r.Symbol == s.Symbol && r.Price == s.LastPrice));
 
         await broker.Orders.PlaceOrderAsync(new OrderRequest(a, OrderSide.Buy, OrderKind.Market, 0.25, 0, "DAY", "c1"));
@@ -68,7 +62,7 @@ public sealed class CryptoBrokerTests
         broker.TradeTicked += seen.Tick;
         await TradeAsync(broker, seen, "BTC-USD", "ETH-USD");
         Assert.True(seen.Traded("BTC-USD", "ETH-USD"));
-        Assert.All(seen.Ticks, t => Assert.True(IsRow(t.Code, t.Price, t.Qty, t.Dir), $"{t} is no CSV row"));
+        Assert.All(seen.Ticks, t => Assert.True(VenueKit.IsRow(t.Code, t.Price, t.Qty, t.Dir, Rows), $"{t} is no CSV row"));
 
         await using var keyless = new CoinbaseBroker(VenueKit.Settings(("apikey", "k"), ("rest_url", venue.Url + "/coinbase")));
         await keyless.ConnectAsync(CancellationToken.None);

@@ -29,11 +29,11 @@ internal static class VenueKit
     }
 
     /// <summary>A row's trade direction by the book it printed on: at the ask a buy, at the bid a sell.</summary>
-    public static bool IsRow(string symbol, double price, double qty, int dir) =>
-        Rows.Any(r => r.Symbol == symbol && r.Price == price && r.Size == qty && r.Side == dir);
+    public static bool IsRow(string symbol, double price, double qty, int dir, TickRow[]? rows = null) =>
+        (rows ?? Rows).Any(r => r.Symbol == symbol && r.Price == price && r.Size == qty && r.Side == dir);
 
-    public static bool IsBook(TickSnapshot s) =>
-        Rows.Any(r => r.Symbol == s.Symbol && r.Bids[0].Price == s.BidPrices[0] && r.Asks[0].Price == s.AskPrices[0]);
+    public static bool IsBook(TickSnapshot s, TickRow[]? rows = null) =>
+        (rows ?? Rows).Any(r => r.Symbol == s.Symbol && r.Bids[0].Price == s.BidPrices[0] && r.Asks[0].Price == s.AskPrices[0]);
 
     public static double[] Asks(string symbol) => Rows.Where(r => r.Symbol == symbol).Select(r => r.Asks[0].Price).ToArray();
 }

@@ -43,9 +43,12 @@ public sealed class AlpacaBroker : BrokerBase, IOrders, IAccount
                 if (!res.IsSuccessStatusCode) { SetState(ConnectionState.Error, await Wire.ReasonAsync(res, "message")); return; }
             var streamUrl = new UriBuilder(_tradeUrl + "/stream");
             streamUrl.Scheme = streamUrl.Scheme == "https" ? "wss" : "ws";
+            // A connect while connected replaces the trade_updates stream, so each fill arrives once.
+            if (_updates != null) await _updates.CloseAsync();
             _updates = new WebSocketStream(streamUrl.Uri, OpenUpdatesAsync, OnUpdate,
                 reason => SetState(ConnectionState.Reconnecting, reason), () => SetState(ConnectionState.Connected, "재연결"));
             await _updates.ConnectAsync(ct);
+            await _marketData.ResumeAsync(ct);
             SetState(ConnectionState.Connected);
         }
         catch (Exception ex) when (!ct.IsCancellationRequested) { SetState(ConnectionState.Error, ex.Message); }
@@ -188,6 +191,14 @@ public sealed class AlpacaMarketData : IMarketData
                     break;
             }
         }
+    }
+
+    /// <summary>Opens the stream again for the symbols still held from before a disconnect.</summary>
+    internal async Task ResumeAsync(CancellationToken ct)
+    {
+        bool held;
+        lock (_symbols) held = _symbols.Count > 0;
+        if (held) await _ws.OpenOnceAsync(ct);
     }
 
     internal Task CloseAsync() => _ws.CloseAsync();

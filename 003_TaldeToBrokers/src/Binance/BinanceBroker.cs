@@ -46,8 +46,12 @@ public sealed class BinanceBroker : BrokerBase, IMarketData, IOrders, IAccount
         try
         {
             using var res = await SignedAsync(HttpMethod.Get, "/api/v3/account", "", ct);
-            if (res.IsSuccessStatusCode) SetState(ConnectionState.Connected);
-            else SetState(ConnectionState.Error, await Wire.ReasonAsync(res, "msg"));
+            if (!res.IsSuccessStatusCode) { SetState(ConnectionState.Error, await Wire.ReasonAsync(res, "msg")); return; }
+            // Symbols still held from before a disconnect: the stream opens again and subscribes them.
+            bool held;
+            lock (_symbols) held = _symbols.Count > 0;
+            if (held) await _ws.OpenOnceAsync(ct);
+            SetState(ConnectionState.Connected);
         }
         catch (Exception ex) when (!ct.IsCancellationRequested) { SetState(ConnectionState.Error, ex.Message); }
     }

@@ -51,8 +51,12 @@ public sealed class CoinbaseBroker : BrokerBase, IMarketData, IOrders, IAccount
         try
         {
             using var res = await SendAsync(HttpMethod.Get, "/api/v3/brokerage/accounts", null, ct);
-            if (res.IsSuccessStatusCode) SetState(ConnectionState.Connected);
-            else SetState(ConnectionState.Error, await Wire.ReasonAsync(res, "message"));
+            if (!res.IsSuccessStatusCode) { SetState(ConnectionState.Error, await Wire.ReasonAsync(res, "message")); return; }
+            // Products still held from before a disconnect: the stream opens again and subscribes them.
+            bool held;
+            lock (_products) held = _products.Count > 0;
+            if (held) await _ws.OpenOnceAsync(ct);
+            SetState(ConnectionState.Connected);
         }
         catch (Exception ex) when (!ct.IsCancellationRequested) { SetState(ConnectionState.Error, ex.Message); }
     }

@@ -63,6 +63,9 @@ public sealed class IbkrBroker : BrokerBase, IOrders, IAccount
                 : accounts.RootElement.GetProperty("accounts").EnumerateArray().Select(a => a.GetString() ?? "").FirstOrDefault() ?? "";
             var wsUrl = new UriBuilder(_url + "/ws");
             wsUrl.Scheme = wsUrl.Scheme == "https" ? "wss" : "ws";
+            // A connect while connected replaces the stream and the keep-alive, so each fill arrives once.
+            _tickle?.Cancel();
+            if (_ws != null) await _ws.CloseAsync();
             _ws = new WebSocketStream(wsUrl.Uri, OpenAsync, OnMessage,
                 reason => SetState(ConnectionState.Reconnecting, reason), () => SetState(ConnectionState.Connected, "재연결"));
             await _ws.ConnectAsync(ct);

@@ -22,6 +22,7 @@ public sealed class MoomooBroker : BrokerBase, IOrders, IAccount
     private readonly Dictionary<uint, TaskCompletionSource<JsonElement>> _pending = [];
     private TcpClient? _tcp;
     private CancellationTokenSource? _session;
+    private Task? _receiving;
     private uint _serial;
     private long _accId, _connId;
     private bool _closing;
@@ -45,6 +46,8 @@ public sealed class MoomooBroker : BrokerBase, IOrders, IAccount
 
     public override async Task ConnectAsync(CancellationToken ct)
     {
+        // A connect while connected closes the session first, so one socket carries the pushes.
+        await CloseSessionAsync();
         _closing = false;
         SetState(ConnectionState.Connecting);
         try
@@ -62,7 +65,7 @@ public sealed class MoomooBroker : BrokerBase, IOrders, IAccount
         await tcp.ConnectAsync(_host, _port, ct);
         _tcp = tcp;
         _session = new CancellationTokenSource();
-        _ = ReceiveLoopAsync(tcp, _session.Token);
+        _receiving = ReceiveLoopAsync(tcp, _session.Token);
 
         var init = await RequestAsync(1001, new { clientVer = 100, clientID = "TaldeTo", recvNotify = true, packetEncAlgo = -1, pushProtoFmt = 1, programmingLanguage = "CSharp" });
         if (Failed(init) is { } initError) return initError;
@@ -287,14 +290,20 @@ public sealed class MoomooBroker : BrokerBase, IOrders, IAccount
             : [];
     }
 
-    public override Task DisconnectAsync()
+    public override async Task DisconnectAsync()
+    {
+        await CloseSessionAsync();
+        if (State != ConnectionState.Disconnected) SetState(ConnectionState.Disconnected);
+    }
+
+    /// <summary>Ends the socket and waits for its receive loop, which fails what was still waiting.</summary>
+    private async Task CloseSessionAsync()
     {
         _closing = true;
         _session?.Cancel();
         _tcp?.Dispose();
         _tcp = null;
-        if (State != ConnectionState.Disconnected) SetState(ConnectionState.Disconnected);
-        return Task.CompletedTask;
+        if (_receiving != null) await _receiving;
     }
 }
 

@@ -42,6 +42,14 @@ public sealed class AlpacaTests
     }
 
     [Fact]
+    public async Task A_second_connect_keeps_one_session_and_a_reconnect_resumes_the_held_quotes()
+    {
+        await using var venue = await VenueKit.StartAsync();
+        await using var broker = Broker(venue);
+        await VenueKit.ConnectTwiceThenAgainAsync(broker);
+    }
+
+    [Fact]
     public async Task Empty_keys_leave_the_broker_in_error_with_the_venue_reason()
     {
         await using var venue = await VenueKit.StartAsync();

@@ -34,6 +34,9 @@ public sealed class CryptoBrokerTests
         Assert.Equal((a, 0.25), (held.Symbol, held.Quantity));
         Assert.True(account.Equity > account.Cash);
         await broker.DisconnectAsync();
+        seen.Snapshots.Clear();
+        await broker.ConnectAsync(CancellationToken.None);
+        await VenueKit.Until(() => !seen.Snapshots.IsEmpty, "quotes after the reconnect, with no new subscribe");
         return (fill, account);
     }
 

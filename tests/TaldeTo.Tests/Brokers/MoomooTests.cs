@@ -45,6 +45,14 @@ public sealed class MoomooTests
     }
 
     [Fact]
+    public async Task A_second_connect_keeps_one_session_and_a_reconnect_resumes_the_held_quotes()
+    {
+        await using var venue = await VenueKit.StartAsync();
+        await using var broker = Broker(venue);
+        await VenueKit.ConnectTwiceThenAgainAsync(broker);
+    }
+
+    [Fact]
     public async Task Universe_scan_honours_price_turnover_and_both_orders()
     {
         await using var venue = await VenueKit.StartAsync(Path.Combine(AppContext.BaseDirectory, "data", "scan.csv"));

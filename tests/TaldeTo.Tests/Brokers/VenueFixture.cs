@@ -35,6 +35,29 @@ internal static class VenueKit
     public static bool IsBook(TickSnapshot s, TickRow[]? rows = null) =>
         (rows ?? Rows).Any(r => r.Symbol == s.Symbol && r.Bids[0].Price == s.BidPrices[0] && r.Asks[0].Price == s.AskPrices[0]);
 
+    /// <summary>
+    /// A second connect while subscribed, then one market buy of AAPL that must arrive filled once;
+    /// then disconnect and connect, after which quotes must come again with no new subscribe.
+    /// </summary>
+    public static async Task ConnectTwiceThenAgainAsync(IBroker broker)
+    {
+        var seen = new Seen(broker);
+        await broker.ConnectAsync(CancellationToken.None);
+        await broker.MarketData.SubscribeAsync(["AAPL"]);
+        await Until(() => !seen.Snapshots.IsEmpty, "quotes");
+        await broker.ConnectAsync(CancellationToken.None);
+        await Task.Delay(300);   // a stream's listen reaches the venue before the order
+        await broker.Orders.PlaceOrderAsync(new OrderRequest("AAPL", OrderSide.Buy, OrderKind.Market, 1, 0, "DAY", "once"));
+        await Until(() => seen.Orders.Any(o => o.Status == OrderStatus.Filled), "the fill");
+        await Task.Delay(300);
+        Assert.Single(seen.Orders, o => o.Status == OrderStatus.Filled);
+
+        await broker.DisconnectAsync();
+        seen.Snapshots.Clear();
+        await broker.ConnectAsync(CancellationToken.None);
+        await Until(() => !seen.Snapshots.IsEmpty, "quotes after the reconnect");
+    }
+
     public static double[] Asks(string symbol) => Rows.Where(r => r.Symbol == symbol).Select(r => r.Asks[0].Price).ToArray();
 }
 

@@ -339,10 +339,18 @@ public sealed class BacktestService
         var combos = Combinations(vars, r.Method, r.MaxTrials);
         var window = Window(r.TimeStart, r.TimeEnd);
         var files = r.Files.Select(f => (Name: f, Path: FilePath(f))).ToList();
-        string Prefix(double[] combo) => string.Concat(vars.Select((v, i) => $"{v.Name} = {combo[i].ToString(CultureInfo.InvariantCulture)}\n"));
+        // A trial's sources: each value written in place of its variable's name (whole names only), so the
+        // trial is the backtest of those sources and errors name the user's own lines.
+        var name = new Regex(@"(?<![\p{L}\p{N}_])(" + string.Join("|", vars.Select(v => Regex.Escape(v.Name))) + @")(?![\p{L}\p{N}_])");
+        string Written(string source, double[] combo) => name.Replace(source, m =>
+        {
+            double v = combo[vars.FindIndex(x => x.Name == m.Value)];
+            var text = v.ToString("0.##########", CultureInfo.InvariantCulture);
+            return v < 0 ? $"({text})" : text;
+        });
         string Label(double[] combo) => string.Join(", ", vars.Select((v, i) => $"{v.Name}={combo[i].ToString(CultureInfo.InvariantCulture)}"));
-        Parser.Parse(Prefix(combos[0]) + r.Buy);
-        Parser.Parse(Prefix(combos[0]) + r.Sell);
+        Parser.Parse(Written(r.Buy, combos[0]));
+        Parser.Parse(Written(r.Sell, combos[0]));
 
         // Walk-forward: files in date order, trainDays to pick on, the next testDays to score, sliding by testDays.
         var ordered = files.OrderBy(f => f.Name.Split('_').ElementAtOrDefault(2) ?? "").ThenBy(f => f.Name).Select(f => f.Name).ToList();
@@ -363,8 +371,13 @@ public sealed class BacktestService
         }, ct =>
         {
             var cache = new Dictionary<(string, string), (TickSeries, FactorIndex)>();
-            double Score(double[] combo, IReadOnlyList<string> on) =>
-                Simulate(on, Prefix(combo) + r.Buy, Prefix(combo) + r.Sell, r.Betting, r.AvgTime, r.Gates, window, cache, ct, false).Profit;
+            // The warm-up as a backtest of the written-in sources has it: past the longest window they name.
+            double Score(double[] combo, IReadOnlyList<string> on)
+            {
+                string buy = Written(r.Buy, combo), sell = Written(r.Sell, combo);
+                int avgTime = Math.Max(r.AvgTime, DslWindow.MaxWindow(buy, sell) + 1);
+                return Simulate(on, buy, sell, r.Betting, avgTime, r.Gates, window, cache, ct, false).Profit;
+            }
 
             // Trials over the given files; earlyStop above 0 ends after that many in a row without a better score.
             (double[] Combo, double Score) Search(IReadOnlyList<string> on)

@@ -248,6 +248,19 @@ public sealed class HostApiTests
         Assert.Equal(["stock_1s_20200101.db"], window.GetProperty("train").EnumerateArray().Select(f => f.GetString()));
         Assert.Equal(JsonValueKind.Number, window.GetProperty("testScore").ValueKind);
         Assert.Contains("foo", Str(await kit.PostAsync("/api/optimize/run", Opti([name], "foo", "optimize"), HttpStatusCode.BadRequest), "error"));
+
+        // A trial is the backtest of its values written in, warm-up included; errors name the user's lines.
+        const string OverAverage = "if 현재가 > 이동평균(m, 0):\n    Buy()\n";
+        var trial = await OptimizeAsync(new
+        {
+            files = new[] { name }, buy = OverAverage, sell = "pass\n", vars = "m = 4, 4, 1", method = "grid", objective = "tg", mode = "optimize", betting = 1000,
+        });
+        await kit.PostAsync("/api/backtest/run", new { files = new[] { name }, buy = OverAverage.Replace("(m,", "(4,"), sell = "pass\n", avgTime = 1, betting = 1000 });
+        await PollAsync(kit, "/api/backtest/state", s => !s.GetProperty("running").GetBoolean());
+        Assert.Equal((await kit.GetAsync("/api/backtest/result")).GetProperty("totals").GetProperty("profit").GetDouble(),
+            trial.GetProperty("best").GetProperty("score").GetDouble());
+        var bad = new { files = new[] { name }, buy = "x = (m\n", sell = "pass\n", vars = "m = 1, 1, 1", method = "grid", objective = "tg", mode = "optimize" };
+        Assert.StartsWith("1행", Str(await kit.PostAsync("/api/optimize/run", bad, HttpStatusCode.BadRequest), "error"));
     }
 
     [Fact]

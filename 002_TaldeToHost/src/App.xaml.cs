@@ -47,9 +47,10 @@ public partial class App : Application
 
         try
         {
-            // Headless mode starts without token checks, which matches the "token=off" log line
-            // below.
-            await Server.StartAsync(port, requireToken: !headless);
+            // Both modes check the session token. Headless mode has no window to hand it to, so it
+            // leaves it in the data folder for its operator (the page takes it as /?token=...).
+            await Server.StartAsync(port, requireToken: true);
+            if (headless) File.WriteAllText(Path.Combine(SettingsStore.DataRoot, "session.token"), Server.SessionToken);
         }
         catch (Exception ex)
         {
@@ -61,7 +62,7 @@ public partial class App : Application
 
         // The session token is never written to stdout, so other local processes cannot
         // scrape it out of a redirected/captured console.
-        Console.WriteLine($"TaldeTo local API: {Server.BaseUrl} (token={(headless ? "off" : "on")})");
+        Console.WriteLine($"TaldeTo local API: {Server.BaseUrl} (token={(headless ? "data/session.token" : "on")})");
 
         if (headless)
         {

@@ -64,10 +64,10 @@ public sealed class LiveMicroService
             // This is not a true ring. When the window fills, the series restarts empty, so
             // signals warm up again after every 7200 rows.
             if (st.Rows >= Cap)
-            {   // window full: drop accumulated micro context but KEEP the book — the next tick refills the series.
+            {   // window full: drop accumulated micro context and the series but KEEP the book, bars and amounts — the next tick refills the series.
                 _micro.ClearCodeData(s.Symbol);
-                var book = new SymState { Asks = st.Asks, Bids = st.Bids };
-                _syms[s.Symbol] = st = book;
+                st.Series = new(Cap, 43);
+                st.Rows = 0;
             }
             st.LastSeenUtc = s.TimestampUtc;
             var i = st.Rows++;
@@ -155,6 +155,8 @@ public sealed class LiveMicroService
     /// <summary>Aggregate ticks into 1-minute OHLC bars for pattern detection.</summary>
     private static void AccumulateBar(SymState st, TickSnapshot s)
     {
+        // A tick with no last price (no trade yet) neither opens nor moves a bar.
+        if (s.LastPrice <= 0) return;
         // The minute key comes from the tick's timestamp, so out-of-order ticks from an earlier
         // minute start a new bar.
         var m = s.TimestampUtc.ToString("yyyy-MM-dd HH:mm");

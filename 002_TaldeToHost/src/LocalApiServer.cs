@@ -1554,13 +1554,15 @@ public sealed class LocalApiServer : IAsyncDisposable
     }
 
     /// <summary>
-    /// The background timers are cancelled and recording is closed before the brokers are disposed,
-    /// so nothing writes through a disposed feed.
+    /// The background timers are cancelled, auto-trading is stopped and recording is closed before
+    /// the brokers are disposed, so nothing writes through a disposed feed.
     /// </summary>
     public async ValueTask DisposeAsync()
     {
         _perfCts?.Cancel();
         _autoOffCts?.Cancel();
+        _rollCts?.Cancel();
+        StopAutoTrading("종료", false);
         StopRecording();
         _journal.Dispose();
         _settings.Dispose();

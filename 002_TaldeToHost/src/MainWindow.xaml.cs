@@ -23,9 +23,9 @@ public partial class MainWindow : Window                  // WPF 창: WebView2 �
         // the executable folder.
         var env = await CoreWebView2Environment.CreateAsync(null, userData);
         await Web.EnsureCoreWebView2Async(env);
-        // 모든 문서 생성 시 토큰 주입
+        // 모든 문서 생성 시 토큰 주입 — 로컬 API 와 같은 출처(origin)의 문서에만
         await Web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
-            $"window.__TaldeTo_TOKEN__ = '{_token}';");
+            $"if (location.origin === '{_baseUrl}') window.__TaldeTo_TOKEN__ = '{_token}';");
         Web.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
         // Navigation starts only after the token script is registered, so the first page already
         // sees the token.

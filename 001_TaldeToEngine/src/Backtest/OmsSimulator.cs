@@ -92,11 +92,10 @@ public sealed class OmsSimulator
         var tradeType = CheckBuyOrSell(current);
         if (tradeType is null) return;
 
-        if (tradeType.Contains("매수"))
+        // No new buys are made outside the interest universe or under a buy ban. Sell handling
+        // below still runs.
+        if (tradeType.Contains("매수") && _interest[_row] != 0 && !CancelBuyOrder())
         {
-            // No new buys are made outside the interest universe. Sell handling below still runs.
-            if (_interest[_row] == 0) return;
-            if (CancelBuyOrder()) return;
             if (_holding == 0)
                 RunBuyDsl(current);
             else if (!CheckDividBuy(current, profitPct) && _s.BuySplitSignal)
@@ -334,7 +333,7 @@ public sealed class OmsSimulator
         long idxHms = StrategyDslContext.HmsOf(_index);
         if (_s.SellBanByTime && _s.SellBanStartHms < idxHms && idxHms < _s.SellBanEndHms) return true;
         if (_s.SellBanByInterval && ParseTime(_index) <= _lastTradeTime) return true;
-        if (_s.BuySplitCount > 1 && _s.SellBanByBuyCount && _buySplitCnt <= _s.SellBanBuyCount) return true;
+        if (_s.BuySplitCount > 1 && _s.SellBanByBuyCount && _buySplitCnt < _s.SellBanBuyCount) return true;
         return false;
     }
 

@@ -138,6 +138,13 @@ public sealed class Interpreter
         foreach (var (op, exprRight) in c.Rest)
         {
             var right = Evaluate(exprRight);
+            // == and != compare a value that is not a number (None, text) as it is, as Python does.
+            if (op is TokenType.Eq or TokenType.Ne && (left is not (double or bool) || right is not (double or bool)))
+            {
+                if (Equals(left, right) != (op == TokenType.Eq)) return false;
+                left = right;
+                continue;
+            }
             var a = Num(left, c.Line);
             var b = Num(right, c.Line);
             var ok = op switch

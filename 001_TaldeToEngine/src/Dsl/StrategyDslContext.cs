@@ -297,7 +297,8 @@ public sealed class StrategyDslContext : IDslContext
     // 구간 시작~끝 값 변화의 기울기 각도(도)
     private double Angle(string cachedFactor, string sourceFactor, int tick, int pre, double cf)
     {
-        if (tick + pre > _tickCount) return 0;
+        // The window reads tick + pre + 1 rows, one more than Sma's.
+        if (tick + pre >= _tickCount) return 0;
         if (_avgList.Contains(tick)) return Prev(cachedFactor, pre);
         int start = _indexn - tick - pre;
         int end = _indexn - pre;
@@ -323,9 +324,8 @@ public sealed class StrategyDslContext : IDslContext
         // The check needs tick+1 rows of history, so tick must be below _tickCount. A tick of 0 or
         // 1 always gives false.
         if (tick <= 1 || tick >= _tickCount) return false;
-        // A falling streak starts at i = 1, so it skips the current row and compares only earlier
-        // ticks. A rising streak includes the current row.
-        for (int i = rising ? 0 : 1; i < tick; i++)
+        // Both streaks include the current row.
+        for (int i = 0; i < tick; i++)
         {
             double cur = Prev("Price", i);
             double prev = Prev("Price", i + 1);

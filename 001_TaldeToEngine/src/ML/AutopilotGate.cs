@@ -43,8 +43,8 @@ public sealed class AutopilotGate
     }
 
     /// <summary>면 단위 로딩 — 첫 호출 때 한 번 파일을 찾는다.</summary>
-    public static LightGbmModel? TryLoadEntry() { EnsureLoaded(); return _entry; }
-    public static LightGbmModel? TryLoadExit() { EnsureLoaded(); return _exit; }
+    public static LightGbmModel? TryLoadEntry() { lock (LoadLock) { EnsureLoaded(); return _entry; } }
+    public static LightGbmModel? TryLoadExit() { lock (LoadLock) { EnsureLoaded(); return _exit; } }
 
     // 실행 디렉터리부터 상위로 올라가며 src/TaldeTo.Engine/ML 의 모델 파일을 찾는다.
     private static void EnsureLoaded()

@@ -144,7 +144,7 @@ public sealed class VolumeAndStopTakeTests
         var result = analyzer.AnalyzeCurrentVolatility("AAPL", close);
         // The live key is the trainer's own blend of the last close, so it lands on a trained level.
         Assert.NotEqual((0.0, 0.0, 0.0, 0.0), result);
-        var row = rows.First(r => (r.AvgReturn, r.LevelTake, -r.LevelStop, r.ConfidenceScore) == result);
+        var row = rows.First(r => (-r.LevelStop, r.LevelTake, r.AvgReturn, r.ConfidenceScore) == result);
         Assert.InRange(row.LevelStop, 0.5, 10);
         Assert.InRange(row.ConfidenceScore, 0, 1);
         Assert.Equal((0.0, 0.0, 0.0, 0.0), analyzer.AnalyzeCurrentVolatility("AAPL", close.AsSpan(0, 20)));
@@ -295,7 +295,7 @@ public sealed class MicrostructureTests
         var a = new AnalyzerMicrostructure("stock_usa", 0, 1, 2, AskP, AskQ, BidP, BidQ, 30);
         var batch = a.AnalyzeBatch("AAPL", heavyBids, 0.1, 0.1);
         Assert.Equal((0.0, 0.0, 0.0), (batch[10, 0], batch[10, 1], batch[10, 2]));
-        Assert.Equal(1.0, batch[30, 2]);                 // no state yet: risk is maximal
+        Assert.Equal(1.0, batch[30, 0]);                 // the first scored row already has a full history
         Assert.Equal(1.0, batch[69, 0]);                 // buy
         var (signal, confidence, risk) = a.GetSignal(0.1, 0.1);
         Assert.Equal("buy", signal);

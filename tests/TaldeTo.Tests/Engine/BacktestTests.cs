@@ -137,6 +137,10 @@ public sealed class OmsSimulatorTests
         Assert.Equal((45.0, false), (trades[0].Quantity, trades[0].NoBalance));
         Assert.Equal((45.0, true), (trades[1].Quantity, trades[1].NoBalance));
         Assert.Equal(2, trades[0].AddBuyTimes.Split('^').Length);
+        // Every split plan shares out the whole order, and a sell ban by buy count lifts once that many buys filled.
+        for (int n = 2; n <= 10; n++)
+            for (int m = 1; m <= 3; m++) Assert.InRange(OmsSettings.GetRemainRatio(m, n, 0), 99.9, 100.1);
+        Assert.Single(Run(f, new OmsSettings { BuySplitCount = 2, SellBanByBuyCount = true, SellBanBuyCount = 2 }));
     }
 
     [Fact]
@@ -147,6 +151,13 @@ public sealed class OmsSimulatorTests
         var down = Path(i => i < 10 ? 10 : i < 20 ? 11 : 10);
         var sl = Assert.Single(Run(down, new OmsSettings { StopLossByPct = true, StopLossPct = 5 }, "pass\n"));
         Assert.Equal((1002, 9.99, down["index"][20]), (sl.SellCond, sl.SellPrice, sl.SellTime));
+
+        // Stops still run while a split buy is barred: outside the universe, and under a buy ban.
+        var spike = Path(i => i == 10 ? 11 : 10);
+        spike["InUniverse"].AsSpan(11).Clear();
+        Assert.Equal(1002, Assert.Single(Run(spike, new OmsSettings { BuySplitCount = 2, StopLossByPct = true, StopLossPct = 5 }, "pass\n")).SellCond);
+        var banned = new OmsSettings { BuySplitCount = 2, BuyBanByInterval = true, BuyBanIntervalSeconds = 100, StopLossByPct = true, StopLossPct = 5 };
+        Assert.Equal(1002, Assert.Single(Run(down, banned, "pass\n")).SellCond);
     }
 
     [Fact]

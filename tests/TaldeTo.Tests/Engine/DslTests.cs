@@ -63,6 +63,10 @@ public sealed class DslTests
         Assert.Equal(true, Eval(run, "연속상승(3)"));
         Assert.Equal(93005.0, Eval(run, "시분초"));
         Assert.Equal(0.0, Eval(run, "매도호가7"));              // absent book level reads 0
+        f["ChangePct"][9] = 50;                                 // a later row
+        Assert.Equal(0.0, Eval(run, "등락율각도(6, 0)"));        // the window would start before row 0
+        var (_, dip) = Context(new Frame(6).Prices(i => i < 5 ? 20 - i : 30), 5);
+        Assert.Equal(false, Eval(dip, "연속하락(3)"));           // the last tick rose
 
         // _1m names go to the attached minute context.
         var minute = new Frame(2).Prices(i => 50 + i);
@@ -105,6 +109,8 @@ public sealed class DslTests
         Assert.Equal(5.0, Eval(run, "0 or 5"));
         Assert.Equal(0.0, Eval(run, "0 and 5"));
         Assert.Equal(false, Eval(run, "1 < 3 < 2"));
+        Assert.Equal(true, Eval(run, "None == None"));
+        Assert.Equal(true, Eval(run, "None != 1"));
         Assert.Equal(true, Eval(run, "not 1 > 2"));
         Assert.Equal(3.0, Eval(run, "1 if 0 else 2 if 0 else 3"));
         Assert.Equal(1000000.0, Eval(run, "1_000_000"));

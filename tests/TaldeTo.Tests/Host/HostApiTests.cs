@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using TaldeTo.Brokers.Abstractions;
 using TaldeTo.Engine.ML;
 using TaldeTo.Host;
 using TaldeTo.Tests.Brokers;
@@ -103,6 +104,26 @@ public sealed class HostApiTests
             await StreamOneAsync(kit, "binance", "BTCUSDT", false);
             await StreamOneAsync(kit, "coinbase", "BTC-USD", true);
         }
+    }
+
+    [Fact]
+    public void Live_micro_keeps_bars_and_amounts_past_its_window_and_skips_zero_prices()
+    {
+        static TickSnapshot Tick(int s, double p) => new("AAPL", new DateTime(2024, 1, 2, 14, 30, 0).AddSeconds(s), p,
+            [p + 0.01, p + 0.02, p + 0.03, p + 0.04, p + 0.05], [p - 0.01, p - 0.02, p - 0.03, p - 0.04, p - 0.05],
+            [500, 500, 500, 500, 500], [500, 500, 500, 500, 500], 1, 1, p > 0 ? 100 : 0, p, p, p, 0, 0, 0, 0, 0, 0, 100);
+        static JsonElement Last(LiveMicroService micro, IEnumerable<TickSnapshot> ticks) =>
+            JsonDocument.Parse(ticks.Select(micro.OnSnapshot).ToList().Last(m => m != null)!).RootElement;
+
+        // The 7200-row window restarts; the amount average of the ticks before it stays.
+        var wrapped = Last(new LiveMicroService(), Enumerable.Range(0, 7230).Select(s => Tick(s, 10 + s % 3 * 0.01)));
+        Assert.Equal(1.0, wrapped.GetProperty("amtBurst").GetDouble());
+
+        // A minute that opens with no trade yet (price 0) makes the same bar as one without that tick.
+        var ticks = Enumerable.Range(0, 15).SelectMany(m => new[] { 0, 20, 40 }.Select((s, k) => Tick(60 * m + s, 10 + 0.02 * m + 0.05 * k * (2 - k)))).ToList();
+        var plain = Last(new LiveMicroService(), ticks.Take(43));
+        var zero = Last(new LiveMicroService(), ticks.Take(39).Append(Tick(780, 0)).Concat(ticks.Skip(39).Take(4)));
+        Assert.Equal(plain.GetProperty("patterns").GetRawText(), zero.GetProperty("patterns").GetRawText());
     }
 
     [Fact]

@@ -95,9 +95,9 @@ public sealed class AnalyzerMicrostructure
         // or batch rows.
         ClearCodeData(code);
         var output = new double[data.Rows, 3];
-        // Starting at historyCnt leaves a gap: the buffer only fills after historyCnt processed
-        // rows, so the first few scored rows still see a null or stale state unless the buffer is
-        // filled earlier.
+        // The rows before the first scored one fill the buffer first, so row historyCnt is
+        // already scored from a full history.
+        for (int r = 0; r < _historyCnt - 1 && r < data.Rows; r++) ProcessRow(code, data, r);
         for (int r = _historyCnt; r < data.Rows; r++)
         {
             // Row r is scored from row r-1 only, so output row r never reads its own tick; rows

@@ -69,7 +69,7 @@ public sealed class AnalyzerStopTake
         if (!table.TryGet(volatility, out var data))
             return (0.0, 0.0, 0.0, 0.0);
 
-        return (data.AvgReturn, data.Take, -data.Stop, data.Confidence);
+        return (-data.Stop, data.Take, data.AvgReturn, data.Confidence);
     }
 
     public double[,] AnalyzeBatch(

@@ -1,7 +1,7 @@
 // Stand-in for the TALib.NETCore package (TA-Lib candlestick functions), which the NuGet registry
 // here does not serve. It holds RetCode and only the candle functions CdlPatternCatalog names, with
 // their signatures. Each one judges its own pattern with one short rule of body, shadow and gap
-// sizes against 10-bar averages (as Cdl06Patches does); it is not TA-Lib's exact arithmetic.
+// sizes against 10-bar averages (as CdlPatches does); it is not TA-Lib's exact arithmetic.
 using System.Numerics;
 
 namespace TALib.Core

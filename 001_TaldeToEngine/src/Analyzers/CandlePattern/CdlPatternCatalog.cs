@@ -23,7 +23,7 @@ public static class CdlPatternCatalog
 {
     /// <summary>
     /// This order sets the order of rows for each date in CandlePatternTrainer.Train, and Name
-    /// becomes PatternName. Four entries use Cdl06Patches, and seven use the wrappers below that
+    /// becomes PatternName. Four entries use CdlPatches, and seven use the wrappers below that
     /// fix a penetration argument.
     /// </summary>
     public static readonly IReadOnlyList<(string Name, CdlFn Fn)> All = new (string, CdlFn)[]
@@ -45,16 +45,16 @@ public static class CdlPatternCatalog
         ("CDLDARKCLOUDCOVER", DarkCloudCover),
         ("CDLDOJI", TALib.Candles.Doji<double>),
         ("CDLDOJISTAR", TALib.Candles.DojiStar<double>),
-        ("CDLDRAGONFLYDOJI", Cdl06Patches.DragonflyDoji),
-        ("CDLENGULFING", Cdl06Patches.Engulfing),
+        ("CDLDRAGONFLYDOJI", CdlPatches.DragonflyDoji),
+        ("CDLENGULFING", CdlPatches.Engulfing),
         ("CDLEVENINGDOJISTAR", EveningDojiStar),
         ("CDLEVENINGSTAR", EveningStar),
         ("CDLGAPSIDESIDEWHITE", TALib.Candles.GapSideBySideWhiteLines<double>),
         ("CDLGRAVESTONEDOJI", TALib.Candles.GravestoneDoji<double>),
         ("CDLHAMMER", TALib.Candles.Hammer<double>),
         ("CDLHANGINGMAN", TALib.Candles.HangingMan<double>),
-        ("CDLHARAMI", Cdl06Patches.Harami),
-        ("CDLHARAMICROSS", Cdl06Patches.HaramiCross),
+        ("CDLHARAMI", CdlPatches.Harami),
+        ("CDLHARAMICROSS", CdlPatches.HaramiCross),
         ("CDLHIGHWAVE", TALib.Candles.HighWave<double>),
         ("CDLHIKKAKE", TALib.Candles.Hikkake<double>),
         ("CDLHIKKAKEMOD", TALib.Candles.HikkakeModified<double>),

@@ -8,7 +8,7 @@ namespace TaldeTo.Engine.Analyzers.CandlePattern;
 /// candlestick patterns, used by <see cref="CdlPatternCatalog"/> in place of the
 /// TALib.NETCore versions. All averages use a fixed 10-bar period.
 /// </summary>
-public static class Cdl06Patches
+public static class CdlPatches
 {
     private const int BodyLongAvgPeriod = 10;
     private const int BodyShortAvgPeriod = 10;

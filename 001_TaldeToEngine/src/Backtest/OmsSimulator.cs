@@ -8,7 +8,7 @@ namespace TaldeTo.Engine.Backtest;
 /// <summary>
 /// 한 파라미터 세트를 틱 스트림에 재생해 체결을 시뮬레이션한다. 결정론적 순수 함수.
 /// 체결은 <see cref="FillModel"/>을 통과하고, 이익률·누적시간은 <see cref="ProfitCalc"/>을 통과한다.
-/// 주문 등록/정정의 매도1호가 기준가는 databook의 Ask1 원시 값이다.
+/// 주문 등록/정정의 매도1호가 기준가는 데이터의 Ask1 원시 값이다.
 /// </summary>
 public sealed class OmsSimulator
 {
@@ -481,7 +481,7 @@ public sealed class OmsSimulator
         // Only level 1 of the book is filled, and the rest stay 0. The slice length _hjLimit must
         // be between 1 and 5, or Slice throws.
         Span<double> prc = stackalloc double[5], vol = stackalloc double[5];
-        prc[0] = _ask1[_row];                 // databook selector: hoga_prc = [col_ask1], hoga_vol = [col_ask_vol1]
+        prc[0] = _ask1[_row];
         vol[0] = _askQty1[_row];
         return FillModel.CalcFillAmount(qty, prc.Slice(0, _hjLimit), vol.Slice(0, _hjLimit));
     }

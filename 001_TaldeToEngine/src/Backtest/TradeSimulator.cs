@@ -63,7 +63,7 @@ public sealed class TradeSimulator
         _context = new StrategyDslContext(data, findex, smaList, avgList, maRoundUnit,
             anglePctCf, angleDtmCf);
 
-        // 1분봉 surface (Strategy_backtest.py Time_Step 15와 동형 — PyGrammar MA15S/Angle15S)
+        // 1분봉 surface
         _timeCol = data.Col(0);
         // Minute bars are built from the tick time column, so the minute context stays in step
         // with the tick rows that Run feeds through OnSecond.
@@ -115,7 +115,7 @@ public sealed class TradeSimulator
         int buyRowIdx = 0;
         DateTime buyDt = default;
 
-        // MAIN.dll 호가 스냅샷이 도메인에 없으므로 1호가 top만 — 체결은 단순화 모델로 근사.
+        // 호가 스냅샷이 데이터에 없으므로 1호가 top만 — 체결은 단순화 모델로 근사.
         Span<double> hogaPrice = stackalloc double[5];
         Span<double> remainQty = stackalloc double[5];
 
@@ -177,7 +177,7 @@ public sealed class TradeSimulator
                 RunDsl(_buyProgram);
                 if (!_context.BuySignaled) continue;
 
-                // Gate_ML(Logic.cpp:1353) — 진입: 23 DSL + 3 분봉(MinVol/MinHigh/MinLow) = Training.py X_nf 26컬럼
+                // ML 진입 게이트 — 23 DSL + 3 분봉(MinVol/MinHigh/MinLow) = 26컬럼
                 if (_mlEntry != null && _mlGate != null)
                 {
                     // The last six digits of the time index are HHMMSS; a signal outside that
@@ -253,7 +253,7 @@ public sealed class TradeSimulator
             }
         }
 
-        // 만료 청산 (C++ lastReleaseVolume)
+        // 만료 청산
         if (position)
         {
             int last = _data.Rows - 1;
@@ -276,7 +276,7 @@ public sealed class TradeSimulator
         // Locals are cleared on every call so variables never carry over between rows or between
         // the buy and sell programs.
         _interpreter.Locals.Clear();
-        // C++ Logic.cpp:1142-1143 — 각 전략 호출마다 매수/매도 local을 새로 만든다.
+        // 각 전략 호출마다 매수/매도 local을 새로 만든다.
         _interpreter.Locals["매수"] = true;
         _interpreter.Locals["매도"] = false;
         _interpreter.Locals["buy"] = true;

@@ -3,12 +3,9 @@ using System;
 namespace TaldeTo.Engine.Live
 {
     /// <summary>
-    /// Per-isolate model cargo: which of the fused edge gates are switched ON for that
-    /// model stream, plus the parameters a single gate needs (the ML filter's per-side
-    /// thresholds; the fusion menu isolates ONE gate per stream, so a flat pair suffices).
-    /// Lives beside the feed seams entirely above <see cref="PortfolioService"/> so the
-    /// whole stack gains the same knowledge — holding, estimation and execution stay
-    /// uninformed. All-false is the inert baseline (no score is even wired).
+    /// Which score gates are switched ON for a model stream, plus the parameters a single
+    /// gate needs (the ML filter's per-side thresholds). All-false is the inert baseline
+    /// (no score is even wired).
     /// </summary>
     public sealed record ModelGates(
         bool CandleScore,

@@ -3,23 +3,17 @@ using System.Collections.Generic;
 namespace TaldeTo.Engine.Market;
 
 /// <summary>
-/// WP0: second-input series with each day's minute bars built in factory-baseline
-/// mode (bar boundary <c>minuteKey = sec.index / 100</c>, first observed price =
-/// OpenPrice, observed high/low, per-second volume sums). The minute table is
-/// filled in place as seconds arrive (the factory computes the identical bar with
-/// a per-SecId dictionary — same values, different complexity; parity is what we
-/// test). Sentiment / novelty of seconds are NOT adopted (WP0.1); the bar-leg
-/// compute (incl. VWAP/CVD) is WP2's factor class, not here.
+/// Second-input series with each day's minute bars built in baseline mode (bar boundary
+/// <c>minuteKey = sec.index / 100</c>, first observed price = OpenPrice, observed high/low,
+/// per-second volume sums). The minute table is filled in place as seconds arrive.
 ///
-/// The table rolls when full by keeping the last keep-on-roll rows
-/// (≥ 2, not the factory's 1 — WP0.2). <see cref="OnSecond"/> returns the minute
-/// row the second landed in (the WP1 channel consumes this to fire a fully-baked
-/// minute row).
+/// The table rolls when full by keeping the last keep-on-roll rows (≥ 2).
+/// <see cref="OnSecond"/> returns the minute row the second landed in.
 /// </summary>
 public sealed class MinuteSeries
 {
-    // Minute factor layout: the factory's fixed baseline first (minute-readiness
-    // invariant #2 — must not shift), then the copy-through block kept verbatim
+    // Minute factor layout: the fixed baseline first (must not shift), then the
+    // copy-through block kept verbatim
     // so the caller's factor lookups stay valid when it passes minuteFindex:null
     // in baseline mode.
     public static readonly string[] Factors =
@@ -38,9 +32,8 @@ public sealed class MinuteSeries
         "TotalAskSize", "TotalBidSize", "AskLevels", "BidLevels", "InUniverse",
     };
 
-    /// <summary>Columns ported verbatim from the second series (rule 7,
-    /// "copy through" bucket): book levels 1–10 + the four derived book sizes, and
-    /// identity columns the factory carries along. Minute close = last second.</summary>
+    /// <summary>Columns copied verbatim from the second series: book levels 1–10 + the
+    /// four derived book sizes, and identity columns. Minute close = last second.</summary>
     static string[] BuildCopyThrough()
     {
         // Keeps the order of the Factors copy-through block only loosely; position here decides
@@ -151,7 +144,7 @@ public sealed class MinuteSeries
         // Rewrites the whole current row on every second, so the returned row is always complete
         // up to the latest second.
         int m = Rows - 1;
-        Series.Col(0)[m] = bar * 100;          // minute index convention (factory: curIndex)
+        Series.Col(0)[m] = bar * 100;          // minute index convention
         Series.Col(_mMinO)[m] = _o;
         Series.Col(_mMinH)[m] = _h;
         Series.Col(_mMinL)[m] = _l;

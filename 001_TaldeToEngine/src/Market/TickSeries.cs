@@ -3,14 +3,12 @@ using System;
 namespace TaldeTo.Engine.Market;
 
 /// <summary>
-/// Factor × time grid as named contiguous double columns: the indicator method's
-/// native shape (engine spec §5.1 "(Factor,T)"), and the refactor-free seed of
-/// WP0's ring second table. Column order is <see cref="FactorIndex"/>; rows are
-/// time. Capacity is fixed up front (one day's session as the factory rows
-/// assume) — no growth on the hot path.
+/// Factor × time grid as named contiguous double columns. Column order is
+/// <see cref="FactorIndex"/>; rows are time. Capacity is fixed up front (one day's
+/// session) — no growth on the hot path.
 /// <para>Values are raw upstream numbers: prices stay ×100, times stay
-/// time×100 + ms, tick volumes negative — the layouts hold verbatim (rule 3 /
-/// 10.3). Strings never enter; symbols are SecId-coded by the caller.</para>
+/// time×100 + ms, tick volumes negative — the layouts hold verbatim. Strings never
+/// enter; symbols are coded by the caller.</para>
 /// </summary>
 public sealed class TickSeries
 {
@@ -55,8 +53,8 @@ public sealed class TickSeries
     public double At(int row, int index) => Col(index)[row];
 
     /// <summary>Copy the last <paramref name="keep"/> rows of every column from
-    /// <c>src[srcRows-keep..srcRows)</c> to <c>this[0..keep)</c> — WP0 day-roll
-    /// keep-on-roll (the "(60+2)×Factor" fills). Columns unset in the source are skipped.</summary>
+    /// <c>src[srcRows-keep..srcRows)</c> to <c>this[0..keep)</c> — the day-roll
+    /// keep-on-roll. Columns unset in the source are skipped.</summary>
     public void CopyTailFrom(TickSeries src, int srcRows, int keep)
     {
         // Silently does nothing on a non-positive keep or on a keep larger than either table.

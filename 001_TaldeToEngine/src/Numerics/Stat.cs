@@ -6,7 +6,7 @@ namespace TaldeTo.Engine.Numerics;
 
 /// <summary>
 /// numpy 와 수치 동등까지 요구되는 통계/반올림 원시 연산.
-/// "호환" 계약: preprocessed 텐서가 Python scaffold 와 bit-exact 여야 하므로 합산·라운딩이 핵심.
+/// "호환" 계약: preprocessed 텐서가 numpy 와 bit-exact 여야 하므로 합산·라운딩이 핵심.
 /// </summary>
 public static class Stat
 {

@@ -4,7 +4,7 @@ using TaldeTo.Engine.Numerics;
 
 namespace TaldeTo.Engine.Strategy;
 
-/// <summary>수치 전처리 (scaffold/preprocess.py 대응) — 호환 계약: numpy rolling 규약 그대로.</summary>
+/// <summary>수치 전처리 — 호환 계약: numpy rolling 규약 그대로.</summary>
 public static class FactorPreprocessor
 {
     public static readonly int[] EmaWindowsTick = { 60, 150, 300, 600, 1200 };   // 초 (60/150/300/600/1200)

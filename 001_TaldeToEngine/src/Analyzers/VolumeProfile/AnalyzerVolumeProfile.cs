@@ -17,7 +17,7 @@ public sealed class VolumeNodeList
 }
 
 /// <summary>
-/// 거래량 프로필 분석기 (Logic.cpp:15677 DtmAnalyzingVolumeSignal)
+/// 거래량 프로필 분석기
 /// </summary>
 public sealed class AnalyzerVolumeProfile
 {
@@ -36,7 +36,7 @@ public sealed class AnalyzerVolumeProfile
     public void SetNodes(string code, VolumeNodeList nodes) => _volumeNodes[code] = nodes;
 
     /// <summary>
-    /// 현재가의 레벨 점수 — Logic.cpp:15718 과 동치.
+    /// 현재가의 레벨 점수.
     /// priceRangePct 이내인 가장 가까운 레벨의 (avgScore, confidence)를 반환.
     /// </summary>
     public (double avgScore, double confidence) AnalyzeCurrentPrice(string code, double currentPrice)

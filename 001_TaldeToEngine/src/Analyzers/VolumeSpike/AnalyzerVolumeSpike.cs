@@ -5,7 +5,7 @@ using TaldeTo.Engine.Numerics;
 namespace TaldeTo.Engine.Analyzers.VolumeSpike;
 
 /// <summary>
-/// 거래량 스파이크 분석기 (Logic.cpp:16150 DtmAnalyzingVolumeSpikeSignal)
+/// 거래량 스파이크 분석기
 /// </summary>
 public sealed class AnalyzerVolumeSpike
 {
@@ -26,7 +26,7 @@ public sealed class AnalyzerVolumeSpike
     public void SetScores(string code, LevelScoreTable table) => _spikeScores[code] = table;
 
     /// <summary>
-    /// 현재 시점의 거래량 스파이크 점수 — Logic.cpp:16180 과 동치.
+    /// 현재 시점의 거래량 스파이크 점수.
     /// volumeData 는 N 이전까지의 시간순 슬라이스.
     /// </summary>
     public (double level, double avgScore) AnalyzeCurrentSpike(string code, ReadOnlySpan<double> volumeData)
@@ -43,7 +43,7 @@ public sealed class AnalyzerVolumeSpike
         // A zero mean volume would divide by zero, so it returns no score.
         if (maVolume <= 0) return (0, 0);
 
-        // C++ Logic.cpp:16175 — 비율을 0.5 단위로 라운드
+        // 비율을 0.5 단위로 라운드
         double ratio = Stat.RoundNp(currentVolume / maVolume * 2.0, 0) / 2.0;
 
         return levels.TryGet(ratio, out var score) ? (score.Item1, score.Item2) : (0, 0);

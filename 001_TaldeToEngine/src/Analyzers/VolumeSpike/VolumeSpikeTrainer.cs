@@ -3,7 +3,7 @@ using TaldeTo.Engine.Numerics;
 namespace TaldeTo.Engine.Analyzers.VolumeSpike;
 
 /// <summary>
-/// 거래량 스파이크 학습기 (Logic.cpp:15630 DtmTrainingVolumeSpikeSignal)
+/// 거래량 스파이크 학습기
 /// </summary>
 public static class VolumeSpikeTrainer
 {
@@ -18,7 +18,7 @@ public static class VolumeSpikeTrainer
         int n = datetimes.Length;
         var results = new List<SpikeScoreRow>();
 
-        // 날짜 키 = datetimes / 1e6 의 floor (Python: np.floor(x/1e6))
+        // 날짜 키 = datetimes / 1e6 의 floor
         var dateKeys = new double[n];
         for (int i = 0; i < n; i++) dateKeys[i] = Math.Floor(datetimes[i] / 1_000_000.0);
 
@@ -72,7 +72,7 @@ public static class VolumeSpikeTrainer
                 if (probabilities.Length < minSamples) continue;
 
                 double std = Stat.StdPop(probabilities);
-                // C++ Logic.cpp:16185-16194 — (min(count/100,1) + max(1-std/100,0)) / 2
+                // (min(count/100,1) + max(1-std/100,0)) / 2
                 double stdTerm = 1.0 - std / 100.0;
                 // Example: 50 samples with std 20 gives (0.5 + 0.8) / 2 = 0.65.
                 double confidence = (Math.Min(probabilities.Length / 100.0, 1.0) + Math.Max(stdTerm, 0.0)) / 2.0;
@@ -130,7 +130,7 @@ public static class VolumeSpikeTrainer
             // The larger move decides the sign. Example: close 100, max 103, min 98 gives +3%.
             double rate = ((rateHigh >= rateLow ? maxHigh : minLow) / currentClose - 1.0) * 100.0;
 
-            // rate(%)/threshold * 100, clamp ±100 — Python np.clip
+            // rate(%)/threshold * 100, clamp ±100
             double score = rate / rateThreshold * 100.0;
             score = Math.Max(-100.0, Math.Min(100.0, score));
 

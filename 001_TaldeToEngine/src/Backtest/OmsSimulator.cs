@@ -25,7 +25,7 @@ public sealed class OmsSimulator
     readonly int _avgTime;
     readonly double[] _timeCol, _price, _ask1, _bid1, _askQty1, _bidQty1, _interest;
 
-    int _holding, _buyIndexN, _buySplitCnt, _sellSplitCnt, _buyAmendCnt, _sellAmendCnt;
+    int _holding, _buyRow, _buySplitCnt, _sellSplitCnt, _buyAmendCnt, _sellAmendCnt;
     int _lossCount, _tradeCount, _sellCond, _row;
     long _index;
     double _buyPrice, _orderQty, _holdQty, _peakPct, _troughPct, _hogaUnit, _buyHogaUnit, _sellHogaUnit;
@@ -81,9 +81,7 @@ public sealed class OmsSimulator
         double profitPct = 0, profitAmt = 0, holdTime = 0;
         if (_holding > 0)
         {
-            var p = ProfitCalc.StockOs(_holdQty * _buyPrice, _holdQty * current);
-            profitAmt = p.Item2;
-            profitPct = p.Item3;
+            (_, profitAmt, profitPct) = ProfitCalc.StockOs(_holdQty * _buyPrice, _holdQty * current);
             if (profitPct > _peakPct) _peakPct = profitPct;
             else if (profitPct < _troughPct) _troughPct = profitPct;
             holdTime = (ParseTime(_index) - _buyTime).TotalSeconds;
@@ -98,18 +96,18 @@ public sealed class OmsSimulator
         {
             if (_holding == 0)
                 RunBuyDsl(current);
-            else if (!CheckDividBuy(current, profitPct) && _s.BuySplitSignal)
+            else if (!CheckSplitBuy(current, profitPct) && _s.BuySplitSignal)
                 RunBuyDsl(current);
         }
         if (tradeType.Contains("매도"))
         {
             // A stop-out or ban ends this row's sell handling before the split and signal rules
             // are checked.
-            if (CheckSonjeol(current, profitPct, profitAmt)) return;
+            if (CheckTakeOrStop(current, profitPct, profitAmt)) return;
             if (CancelSellOrder()) return;
             if (_s.SellSplitCount == 1)
                 RunSellDsl(current, profitPct, profitAmt, holdTime);
-            else if (!CheckDividSell(current, profitPct) && _s.SellSplitSignal)
+            else if (!CheckSplitSell(current, profitPct) && _s.SellSplitSignal)
                 RunSellDsl(current, profitPct, profitAmt, holdTime);
         }
     }
@@ -199,7 +197,7 @@ public sealed class OmsSimulator
         // Later split fills keep the original entry.
         if (firstBuy)
         {
-            _buyIndexN = _row;
+            _buyRow = _row;
             _buyTime = now;
             _addBuyTimes.Clear();
             _buySplitCnt = 0;
@@ -255,16 +253,15 @@ public sealed class OmsSimulator
     {
         var now = ParseTime(_index);
         long idxHms = StrategyDslContext.HmsOf(_index);
-        int lossCount = _lossCount, tradeCount = _tradeCount;
-        if (_s.BuyBanByTradeCount && _s.BuyBanTradeCount <= tradeCount) return true;
-        if (_s.BuyBanByLossCount && _s.BuyBanLossCount <= lossCount) return true;
+        if (_s.BuyBanByTradeCount && _s.BuyBanTradeCount <= _tradeCount) return true;
+        if (_s.BuyBanByLossCount && _s.BuyBanLossCount <= _lossCount) return true;
         if (_s.BuyBanByTime && _s.BuyBanStartHms < idxHms && idxHms < _s.BuyBanEndHms) return true;
         if (_s.BuyBanByInterval && now <= _lastTradeTime) return true;
         if (_s.BuyBanByLossInterval && now <= _lossSellTime) return true;
         return false;
     }
 
-    bool CheckDividBuy(double current, double profitPct)
+    bool CheckSplitBuy(double current, double profitPct)
     {
         // With fixed-percent splitting, the trigger is measured against the last split fill price
         // rounded to 2 places. Otherwise it uses the profit of the whole position.
@@ -304,7 +301,7 @@ public sealed class OmsSimulator
         _buyCancelTime = ParseTime(_index).AddSeconds(_s.BuyCancelSeconds);
     }
 
-    bool CheckSonjeol(double current, double profitPct, double profitAmt)
+    bool CheckTakeOrStop(double current, double profitPct, double profitAmt)
     {
         // Take-profit and stop-loss run before any sell ban or split rule and always close the
         // whole holding at the bid.
@@ -337,7 +334,7 @@ public sealed class OmsSimulator
         return false;
     }
 
-    bool CheckDividSell(double current, double profitPct)
+    bool CheckSplitSell(double current, double profitPct)
     {
         // Thresholds widen with each split already sold. With a 2% step, the third sell needs a
         // move beyond 6%.
@@ -419,30 +416,29 @@ public sealed class OmsSimulator
     {
         var now = ParseTime(_index);
         int holdTime = (int)(now - _buyTime).TotalSeconds;
-        long idxN = (long)_timeCol[_buyIndexN];
+        long buyIndex = (long)_timeCol[_buyRow];
         double betting = _orderQty * _buyPrice;
-        var p = ProfitCalc.StockOs(betting, _orderQty * sellPrice);
-        double profitRate = p.Item1, fee = p.Item2, profitAmount = p.Item3;
+        var (revenue, profit, pct) = ProfitCalc.StockOs(betting, _orderQty * sellPrice);
         // A settle that sells the whole holding ends the trade and resets all position state. A
         // partial settle keeps the entry price and only reduces quantity.
         bool endTrade = _holdQty - _orderQty == 0;
         _trades.Add(new OmsTradeRecord(
-            idxN,
+            buyIndex,
             _index,
             holdTime,
             _buyPrice,
             sellPrice,
             _orderQty,
             betting,
-            profitRate,
-            profitAmount,
-            fee,
+            revenue,
+            pct,
+            profit,
             _sellCond,
             string.Join("^", _addBuyTimes),
             endTrade));
         _tradeCount += 1;
         // Only losing settles start the loss-interval ban and add to the loss counter.
-        if (profitAmount < 0)
+        if (pct < 0)
         {
             _lossSellTime = now.AddSeconds(_s.BuyBanLossIntervalSeconds);
             _lossCount += 1;
@@ -465,7 +461,7 @@ public sealed class OmsSimulator
         _holding = 0;
         _buyPrice = _orderQty = _holdQty = 0;
         _peakPct = _troughPct = 0;
-        _buyIndexN = 0;
+        _buyRow = 0;
         _buyTime = Epoch2000;
         _addBuyTimes.Clear();
         _buyHoga = _sellHoga = _buyHogaPending = _sellHogaPending = _addBuyPrice = 0;
@@ -525,10 +521,10 @@ public sealed class OmsSimulator
     /// </summary>
     static DateTime ParseTime(long index)
     {
-        long f12 = index >= 10_000_000_000_000L ? index / 1_000_000L : index / 100_000L;
-        long si = index >= 10_000_000_000_000L ? index % 1_000_000L : index % 100_000L;
-        return new DateTime((int)(f12 / 10_000L), (int)(f12 / 100 % 100), (int)(f12 % 100),
-                            (int)(si / 10_000L), (int)(si / 100 % 100), (int)(si % 100));
+        long ymd = index >= 10_000_000_000_000L ? index / 1_000_000L : index / 100_000L;
+        long hms = index >= 10_000_000_000_000L ? index % 1_000_000L : index % 100_000L;
+        return new DateTime((int)(ymd / 10_000L), (int)(ymd / 100 % 100), (int)(ymd % 100),
+                            (int)(hms / 10_000L), (int)(hms / 100 % 100), (int)(hms % 100));
     }
 
     /// <summary>Python str(float) 표현 — 정수값 f는 "{int(f)}.0" 으로 떨어진다.</summary>

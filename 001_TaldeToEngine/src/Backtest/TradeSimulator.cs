@@ -34,9 +34,9 @@ public sealed class TradeSimulator
     public ModelGates Models { get; }
     public int MlBlocked { get; private set; }
     public int MlExited { get; private set; }
-    private readonly LightGbmModel _mlEntry;
-    private readonly LightGbmModel _mlExit;
-    private readonly AutopilotGate _mlGate;
+    private readonly LightGbmModel? _mlEntry;
+    private readonly LightGbmModel? _mlExit;
+    private readonly AutopilotGate? _mlGate;
     private readonly double[] _mlFeat = new double[26];
     private readonly double[] _mlExitFeat = new double[13];
 
@@ -139,11 +139,9 @@ public sealed class TradeSimulator
 
             if (position)
             {
-                var (_, pa, pn) = _usdProfit
+                (_, profitAmt, profitPct) = _usdProfit
                     ? ProfitCalc.StockOsUsd(buyPrice * qty, lastSymbolPrice * qty)
                     : ProfitCalc.StockOs(buyPrice * qty, lastSymbolPrice * qty);
-                profitAmt = pa;
-                profitPct = pn;
 
                 // Because of the else, a single row cannot raise the max and lower the min at
                 // once; minProfit only moves while the profit is not a new high.
@@ -292,11 +290,11 @@ public sealed class TradeSimulator
         var sellDt = ParseTime(sellIndex);
         int holdSec = (int)(sellDt - buyTime).TotalSeconds;
         double buyMoney = qty * buyPrice;
-        var (profitPct, profitAmt, profitNet) = _usdProfit
+        var (revenue, profit, pct) = _usdProfit
             ? ProfitCalc.StockOsUsd(buyMoney, qty * sellPrice)
             : ProfitCalc.StockOs(buyMoney, qty * sellPrice);
         return new TradeRecord(buyIndex, sellIndex, holdSec, buyPrice, sellPrice,
-            qty, buyMoney, profitPct, profitNet, profitAmt);
+            qty, buyMoney, revenue, pct, profit);
     }
 
     /// <summary>

@@ -21,7 +21,7 @@ public static class DslWindow
             {
                 // One failing source only drops its own hints; windows already found from earlier
                 // sources are kept.
-                foreach (Stmt stmt in Parser.Parse(src!))
+                foreach (Stmt stmt in Parser.Parse(src))
                 {
                     Walk(stmt, ref max);
                 }

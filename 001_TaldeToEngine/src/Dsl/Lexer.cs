@@ -36,8 +36,7 @@ public static class Lexer
         var lines = source.Replace("\r\n", "\n").Split('\n');
         for (var li = 0; li < lines.Length; li++)
         {
-            var raw = lines[li];
-            var text = raw;
+            var text = lines[li];
 
             // 들여쓰기 측정 (스페이스만 허용)
             var indent = 0;

@@ -22,7 +22,7 @@ public sealed class StrategyDslContext : IDslContext
     private readonly double _angleDtmCf;     // 거래대금각도 보정계수
 
     // ── 현재 행 상태 ──
-    private int _indexn;      // 현재 행 인덱스
+    private int _row;         // 현재 행 인덱스
     private int _tickCount;   // 현재까지 틱 횟수
     private long _index;      // 현재 행의 시각 정수
     // 엔진 변수(주문/호가/포지션)
@@ -83,11 +83,11 @@ public sealed class StrategyDslContext : IDslContext
     /// <summary>
     /// 현재 행 상태 지정 — 엔진이 행마다 호출하며, 매수/매도 신호 플래그를 초기화한다.
     /// </summary>
-    public void SetRow(int indexn, long index)
+    public void SetRow(int row, long index)
     {
         // The tick count is one more than the row index. All history guards compare against this
         // count.
-        _indexn = indexn; _tickCount = indexn + 1; _index = index;
+        _row = row; _tickCount = row + 1; _index = index;
         BuySignaled = false; SellSignaled = false;
     }
 
@@ -120,7 +120,7 @@ public sealed class StrategyDslContext : IDslContext
                 value = (double)_index; return true;
         }
         // 팩터 열은 현재 행의 값
-        if (_findex.Contains(n)) { value = _data.At(_indexn, _findex[n]); return true; }
+        if (_findex.Contains(n)) { value = _data.At(_row, _findex[n]); return true; }
         // Names not found locally fall through to the minute context. After that, order-book names
         // default to 0.
         if (_minCtx != null && _minCtx.TryGetVariable(n, out value)) return true; // 1분봉 요약/파생 변수
@@ -167,10 +167,10 @@ public sealed class StrategyDslContext : IDslContext
 
     public object CallFunction(string name, IReadOnlyList<object> args, int line)
     {
-        // lr and ls read positional arguments and fall back to the default when the argument is
-        // missing. ls truncates toward zero.
-        double lr(int i, double def = 0) => i < args.Count ? Interpreter.Num(args[i], line) : def;
-        int ls(int i, int def = 0) => i < args.Count ? (int)Interpreter.Num(args[i], line) : def;
+        // numArg and intArg read positional arguments and fall back to the default when the argument is
+        // missing. intArg truncates toward zero.
+        double numArg(int i, double def = 0) => i < args.Count ? Interpreter.Num(args[i], line) : def;
+        int intArg(int i, int def = 0) => i < args.Count ? (int)Interpreter.Num(args[i], line) : def;
 
         var fn = FunctionAliases.GetValueOrDefault(name, name);
         // 1분 소스 함수 — 1분 컨텍스트에서 접미사를 떼고 호출
@@ -188,63 +188,63 @@ public sealed class StrategyDslContext : IDslContext
             case "Sell": SellSignaled = true; return DslNone.Value;
 
             // ── N틱 이전 값(0 기본) ──
-            case "PriceN": return Prev("Price", ls(0));
-            case "OpenN": return Prev("OpenPrice", ls(0));
-            case "HighN": return Prev("HighPrice", ls(0));
-            case "LowN": return Prev("LowPrice", ls(0));
-            case "ChangePctN": return Prev("ChangePct", ls(0));
-            case "DayAmountN": return Prev("DayAmount", ls(0));
-            case "StrengthN": return Prev("Strength", ls(0));
-            case "BuyVolN": return Prev("BuyVol", ls(0));
-            case "SellVolN": return Prev("SellVol", ls(0));
-            case "TradeAmountN": return Prev("TradeAmount", ls(0));
-            case "Ask1N": return Prev("Ask1", ls(0));
-            case "Bid1N": return Prev("Bid1", ls(0));
-            case "AskSize1N": return Prev("AskSize1", ls(0));
-            case "BidSize1N": return Prev("BidSize1", ls(0));
-            case "HlMidPctN": return Prev("HlMidPct", ls(0));
-            case "HlRangePctN": return Prev("HlRangePct", ls(0));
+            case "PriceN": return Prev("Price", intArg(0));
+            case "OpenN": return Prev("OpenPrice", intArg(0));
+            case "HighN": return Prev("HighPrice", intArg(0));
+            case "LowN": return Prev("LowPrice", intArg(0));
+            case "ChangePctN": return Prev("ChangePct", intArg(0));
+            case "DayAmountN": return Prev("DayAmount", intArg(0));
+            case "StrengthN": return Prev("Strength", intArg(0));
+            case "BuyVolN": return Prev("BuyVol", intArg(0));
+            case "SellVolN": return Prev("SellVol", intArg(0));
+            case "TradeAmountN": return Prev("TradeAmount", intArg(0));
+            case "Ask1N": return Prev("Ask1", intArg(0));
+            case "Bid1N": return Prev("Bid1", intArg(0));
+            case "AskSize1N": return Prev("AskSize1", intArg(0));
+            case "BidSize1N": return Prev("BidSize1", intArg(0));
+            case "HlMidPctN": return Prev("HlMidPct", intArg(0));
+            case "HlRangePctN": return Prev("HlRangePct", intArg(0));
 
             // ── 이동평균(산술평균, _maRoundUnit 자리 반올림) ──
             case "Sma":
             {
-                int tick = ls(0), pre = ls(1);
+                int tick = intArg(0), pre = intArg(1);
                 return Sma(tick, pre);
             }
 
             // ── 기간 집계: 현재 시점 기준 구간 ──
-            case "HighestPrice": return Area("최고현재가", "Price", ls(0), ls(1), AreaOp.Max);
-            case "LowestPrice": return Area("최저현재가", "Price", ls(0), ls(1), AreaOp.Min);
-            case "AvgStrength": return Stat.RoundNp(Area("체결강도평균", "Strength", ls(0), ls(1), AreaOp.Mean), 3);
-            case "MaxStrength": return Area("최고체결강도", "Strength", ls(0), ls(1), AreaOp.Max);
-            case "MinStrength": return Area("최저체결강도", "Strength", ls(0), ls(1), AreaOp.Min);
-            case "MaxBuyVol": return Area("최고초당매수수량", "BuyVol", ls(0), ls(1), AreaOp.Max);
-            case "MaxSellVol": return Area("최고초당매도수량", "SellVol", ls(0), ls(1), AreaOp.Max);
-            case "SumBuyVol": return Area("누적초당매수수량", "BuyVol", ls(0), ls(1), AreaOp.Sum);
-            case "SumSellVol": return Area("누적초당매도수량", "SellVol", ls(0), ls(1), AreaOp.Sum);
-            case "AvgTradeAmount": return Math.Truncate(Area("초당거래대금평균", "TradeAmount", ls(0), ls(1), AreaOp.Mean));
+            case "HighestPrice": return Area("최고현재가", "Price", intArg(0), intArg(1), AreaOp.Max);
+            case "LowestPrice": return Area("최저현재가", "Price", intArg(0), intArg(1), AreaOp.Min);
+            case "AvgStrength": return Stat.RoundNp(Area("체결강도평균", "Strength", intArg(0), intArg(1), AreaOp.Mean), 3);
+            case "MaxStrength": return Area("최고체결강도", "Strength", intArg(0), intArg(1), AreaOp.Max);
+            case "MinStrength": return Area("최저체결강도", "Strength", intArg(0), intArg(1), AreaOp.Min);
+            case "MaxBuyVol": return Area("최고초당매수수량", "BuyVol", intArg(0), intArg(1), AreaOp.Max);
+            case "MaxSellVol": return Area("최고초당매도수량", "SellVol", intArg(0), intArg(1), AreaOp.Max);
+            case "SumBuyVol": return Area("누적초당매수수량", "BuyVol", intArg(0), intArg(1), AreaOp.Sum);
+            case "SumSellVol": return Area("누적초당매도수량", "SellVol", intArg(0), intArg(1), AreaOp.Sum);
+            case "AvgTradeAmount": return Math.Truncate(Area("초당거래대금평균", "TradeAmount", intArg(0), intArg(1), AreaOp.Mean));
 
             // 각도/변동성
-            case "ChangeAngle": return Angle("등락율각도", "ChangePct", ls(0), ls(1), _anglePctCf);
-            case "AmountAngle": return Angle("당일거래대금각도", "DayAmount", ls(0), ls(1), _angleDtmCf);
-            case "Volatility": return Volatility(ls(0), ls(1));
+            case "ChangeAngle": return Angle("등락율각도", "ChangePct", intArg(0), intArg(1), _anglePctCf);
+            case "AmountAngle": return Angle("당일거래대금각도", "DayAmount", intArg(0), intArg(1), _angleDtmCf);
+            case "Volatility": return Volatility(intArg(0), intArg(1));
 
             // 연속
-            case "RisingStreak": return Streak(ls(0), true);
-            case "FallingStreak": return Streak(ls(0), false);
+            case "RisingStreak": return Streak(intArg(0), true);
+            case "FallingStreak": return Streak(intArg(0), false);
 
             // ── 기본 수학 ──
-            case "abs": return Math.Abs(lr(0));
+            case "abs": return Math.Abs(numArg(0));
             // min and max with no arguments throw from LINQ, because Min and Max on an empty
             // sequence fail.
             case "min": return args.Select(a => Interpreter.Num(a, line)).Min();
             case "max": return args.Select(a => Interpreter.Num(a, line)).Max();
-            case "round": return args.Count > 1 ? Stat.RoundNp(lr(0), ls(1)) : Stat.RoundNp(lr(0), 0);
-            case "int": return Math.Truncate(lr(0));
+            case "round": return args.Count > 1 ? Stat.RoundNp(numArg(0), intArg(1)) : Stat.RoundNp(numArg(0), 0);
+            case "int": return Math.Truncate(numArg(0));
 
             default:
                 // 「팩터명N」 → 해당 팩터의 N틱 이전 값
-                if (fn.EndsWith("N", StringComparison.Ordinal) && _findex.Contains(fn[..^1])) return Prev(fn[..^1], ls(0));
+                if (fn.EndsWith("N", StringComparison.Ordinal) && _findex.Contains(fn[..^1])) return Prev(fn[..^1], intArg(0));
                 // 그 밖의 함수는 1분 컨텍스트에 위임
                 if (_minCtx != null) return _minCtx.CallFunction(fn, args, line);
                 throw new DslRuntimeException($"허용되지 않은 함수입니다: '{name}'", line);
@@ -257,21 +257,21 @@ public sealed class StrategyDslContext : IDslContext
         // pre counts back from the current row. Any offset reaching before row 0 reads as 0, so
         // the caller cannot tell it apart from a stored 0.
         if (pre >= _tickCount) return 0;
-        return _data.At(_indexn - pre, _findex[factor]);
+        return _data.At(_row - pre, _findex[factor]);
     }
 
     // pre틱 물러난 시점까지 tick개 행의 [start, end) 구간
-    private (int start, int end) DoublePreIndex(int tick, int pre)
-        => (_indexn + 1 - tick - pre, _indexn + 1 - pre);
+    private (int start, int end) WindowRange(int tick, int pre)
+        => (_row + 1 - tick - pre, _row + 1 - pre);
 
     private double Sma(int tick, int pre)
     {
-        // Returns 0 until tick + pre rows exist. This keeps DoublePreIndex's start at 0 or above.
+        // Returns 0 until tick + pre rows exist. This keeps WindowRange's start at 0 or above.
         if (tick + pre > _tickCount) return 0;
         // A precomputed factor is used only when the same period is registered in _smaList. In
         // that case it reads that column shifted by pre.
         if (_smaList.Contains(tick)) return Prev($"이동평균{tick}", pre);
-        var (start, end) = DoublePreIndex(tick, pre);
+        var (start, end) = WindowRange(tick, pre);
         return Stat.RoundNp(Stat.Mean(_data.Col(_findex["Price"]).AsSpan(start, end - start)), _maRoundUnit);
     }
 
@@ -283,7 +283,7 @@ public sealed class StrategyDslContext : IDslContext
         // Cached aggregates are looked up by the Korean factor name for any period in _avgList,
         // not by sourceFactor.
         if (_avgList.Contains(tick)) return Prev(cachedFactor, pre);
-        var (start, end) = DoublePreIndex(tick, pre);
+        var (start, end) = WindowRange(tick, pre);
         Span<double> span = _data.Col(_findex[sourceFactor]).AsSpan(start, end - start);
         return op switch
         {
@@ -300,8 +300,8 @@ public sealed class StrategyDslContext : IDslContext
         // The window reads tick + pre + 1 rows, one more than Sma's.
         if (tick + pre >= _tickCount) return 0;
         if (_avgList.Contains(tick)) return Prev(cachedFactor, pre);
-        int start = _indexn - tick - pre;
-        int end = _indexn - pre;
+        int start = _row - tick - pre;
+        int end = _row - pre;
         double[] col = _data.Col(_findex[sourceFactor]);
         double first = col[start < 0 ? col.Length + start : start];
         // Atan2 of the scaled change over tick rows is converted from radians to degrees and
@@ -313,7 +313,7 @@ public sealed class StrategyDslContext : IDslContext
     private double Volatility(int tick, int pre)
     {
         if (tick + pre > _tickCount) return 0;
-        var (start, end) = DoublePreIndex(tick, pre);
+        var (start, end) = WindowRange(tick, pre);
         Span<double> span = _data.Col(_findex["Price"]).AsSpan(start, end - start);
         // Divides by the mean, so an all-zero price window produces NaN instead of 0.
         return Stat.StdPop(span) / Stat.Mean(span) * 100;

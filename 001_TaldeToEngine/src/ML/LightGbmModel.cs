@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 
 namespace TaldeTo.Engine.ML;

@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using System.Runtime.CompilerServices;
 
 namespace TaldeTo.Engine.Numerics;
 
@@ -133,7 +132,7 @@ public static class Stat
     /// RoundNp 와 같은 banker rounding 이지만 마지막에 10^digits 로 나누는 대신 그 역수를 곱한다 —
     /// 그래서 RoundNp 와 최하위 비트가 다를 수 있다.
     /// </summary>
-    public static double RoundNbFast(double x, int digits)
+    public static double RoundNpFast(double x, int digits)
     {
         if (digits == 0) return Math.Round(x, MidpointRounding.ToEven);
         double mult = Math.Pow(10.0, digits);

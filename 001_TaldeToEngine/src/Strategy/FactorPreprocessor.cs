@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using TaldeTo.Engine.Numerics;
 
 namespace TaldeTo.Engine.Strategy;
@@ -41,8 +40,8 @@ public static class FactorPreprocessor
                 output[i, b] = Max(pSpan); output[i, b + 1] = Min(pSpan);
 
                 var strSpan = strength.AsSpan(lo, w);
-                // RoundNbFast, not RoundNp, so the last bit can differ from the EMA columns.
-                output[i, b + 2] = Stat.RoundNbFast(Stat.Mean(strSpan), 3);
+                // RoundNpFast, not RoundNp, so the last bit can differ from the EMA columns.
+                output[i, b + 2] = Stat.RoundNpFast(Stat.Mean(strSpan), 3);
                 output[i, b + 3] = Max(strSpan); output[i, b + 4] = Min(strSpan);
 
                 var buySpan = buyVolume.AsSpan(lo, w);
@@ -50,7 +49,7 @@ public static class FactorPreprocessor
                 output[i, b + 5] = Max(buySpan); output[i, b + 6] = Max(sellSpan);
                 output[i, b + 7] = Stat.Sum(buySpan); output[i, b + 8] = Stat.Sum(sellSpan);
 
-                output[i, b + 9] = Stat.RoundNbFast(Stat.Mean(tradeAmount.AsSpan(lo, w)), 0);
+                output[i, b + 9] = Stat.RoundNpFast(Stat.Mean(tradeAmount.AsSpan(lo, w)), 0);
 
                 double rateSlope = rate[i] - rate[lo];
                 double amtSlope = dayAmount[i] - dayAmount[lo];

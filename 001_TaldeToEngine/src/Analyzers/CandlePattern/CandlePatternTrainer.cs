@@ -41,14 +41,14 @@ public static class CandlePatternTrainer
 
         var distinct = trainKeys.Distinct().OrderBy(d => d).ToArray();
 
-        foreach (var trainCh in distinct)
+        foreach (var dateKey in distinct)
         {
             var fullIdx = new List<int>(n);
             for (int i = 0; i < n; i++)
             {
                 // The window expands over time: each date's stats use every bar on or before that
                 // date, not just that day's bars.
-                if (trainKeys[i] <= trainCh) fullIdx.Add(i);
+                if (trainKeys[i] <= dateKey) fullIdx.Add(i);
             }
             int len = fullIdx.Count;
             // A date with fewer than 2 * analysisPeriod bars in its window produces no rows at
@@ -91,10 +91,10 @@ public static class CandlePatternTrainer
                 // stabilityFactor reaches 1 at 100 scores, and stdFactor falls linearly to 0 at
                 // std 50. For example, 40 scores with std 20 give (0.4 + 0.6) / 2 = 0.5.
                 double stabilityFactor = Math.Min(scores.Length / 100.0, 1.0);
-                double logitTest = 1.0 - std / 50.0;
-                double stdFactor = Math.Max(logitTest, 0.0);
-                double rawStd = (stabilityFactor + stdFactor) / 2.0;
-                double resStd = logitTest < 0 ? Stat.Round(rawStd, 2) : Stat.RoundNp(rawStd, 2);
+                double stdTerm = 1.0 - std / 50.0;
+                double stdFactor = Math.Max(stdTerm, 0.0);
+                double rawConfidence = (stabilityFactor + stdFactor) / 2.0;
+                double confidence = stdTerm < 0 ? Stat.Round(rawConfidence, 2) : Stat.RoundNp(rawConfidence, 2);
 
                 rows.Add(new PatternScoreRow(
                     PatternName: patternName,
@@ -103,8 +103,8 @@ public static class CandlePatternTrainer
                     MinScore: Stat.RoundNp(scores.Min(), 2),
                     StdScore: Stat.RoundNp(std, 2),
                     SampleCount: scores.Length,
-                    ConfidenceScore: resStd,
-                    LastUpdate: (long)trainCh));
+                    ConfidenceScore: confidence,
+                    LastUpdate: (long)dateKey));
             }
         }
         return rows;

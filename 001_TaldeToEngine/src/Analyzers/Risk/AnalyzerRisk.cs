@@ -76,7 +76,7 @@ namespace TaldeTo.Engine.Analyzers.Risk
             var (shortMom, medMom, momTrend) = CalculateMomentum(prices);
             var (volSpike, volChg) = AnalyzeVolumeTrend(volumes);
             var (chegyeolTrend, chegyeolDev) = AnalyzeChegyeolStrength(data, end);
-            var (imb, imbDir) = AnalyzeSuyangImbalance(data, end);
+            var (imb, imbDir) = AnalyzeBuySellImbalance(data, end);
             var (pricePos, priceRange) = AnalyzePricePosition(data, end);
             string angleTrend = AnalyzeAngleTrend(data, end);
 
@@ -141,8 +141,7 @@ namespace TaldeTo.Engine.Analyzers.Risk
         {
             // Strip NaN/Infinity inputs before computing.
             bool hasBad = false;
-            ReadOnlySpan<double> src = prices;
-            foreach (double v in src)
+            foreach (double v in prices)
             {
                 if (double.IsNaN(v) || double.IsInfinity(v)) { hasBad = true; break; }
             }
@@ -158,7 +157,7 @@ namespace TaldeTo.Engine.Analyzers.Risk
                 // adjacent.
                 var tmp = new double[prices.Length];
                 int n = 0;
-                foreach (double v in src)
+                foreach (double v in prices)
                     if (!double.IsNaN(v) && !double.IsInfinity(v)) tmp[n++] = v;
                 cleaned = tmp.AsSpan(0, n);
             }
@@ -249,7 +248,7 @@ namespace TaldeTo.Engine.Analyzers.Risk
             return (trend, deviation);
         }
 
-        private (double imbalance, string direction) AnalyzeSuyangImbalance(TickSeries data, int end)
+        private (double imbalance, string direction) AnalyzeBuySellImbalance(TickSeries data, int end)
         {
             double buyVol = data.At(end, _idxBuyVol);
             double sellVol = data.At(end, _idxSellVol);
@@ -375,7 +374,7 @@ namespace TaldeTo.Engine.Analyzers.Risk
             else if (a.ChegyeolDeviation > 1.0)
                 chegyeolComponent = 6.0;
 
-            // suyang imbalance
+            // buy/sell imbalance
             double imbalanceComponent = 0.0;
             // Sell dominance weighs twice as much as buy dominance. An imbalance of 0.6 gives 10
             // points when selling and 5 when buying, and both hit their caps at 0.5.

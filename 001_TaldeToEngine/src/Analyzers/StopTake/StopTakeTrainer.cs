@@ -32,31 +32,31 @@ public static class StopTakeTrainer
         // Trade entries are sampled every 60 ticks or every 10 bars.
         var checkStep = isTick ? 60 : 10;
 
-        var datesPow = new double[totalRows];
+        var dayKeys = new double[totalRows];
         for (var i = 0; i < totalRows; i++)
-            datesPow[i] = Math.Floor(datetimes[i] / division);
+            dayKeys[i] = Math.Floor(datetimes[i] / division);
 
-        var uniqueDates = datesPow.Distinct().OrderBy(d => d).ToArray();
-        foreach (var previousDateDouble in uniqueDates)
+        var uniqueDates = dayKeys.Distinct().OrderBy(d => d).ToArray();
+        foreach (var dayKey in uniqueDates)
         {
             // The first key that is not a valid date ends the loop, so every later day is skipped
             // too.
             if (!DateTime.TryParseExact(
-                    ((long)previousDateDouble).ToString(CultureInfo.InvariantCulture),
+                    ((long)dayKey).ToString(CultureInfo.InvariantCulture),
                     "yyyyMMdd",
                     CultureInfo.InvariantCulture,
                     DateTimeStyles.None,
-                    out var previousDate))
+                    out var day))
                 break;
 
-            var startDateDouble = Math.Floor(double.Parse(
-                previousDate.AddDays(-30).ToString("yyyyMMdd"),
+            var startKey = Math.Floor(double.Parse(
+                day.AddDays(-30).ToString("yyyyMMdd"),
                 CultureInfo.InvariantCulture));
 
             var index = new List<int>(totalRows);
             for (var i = 0; i < totalRows; i++)
             {
-                if (startDateDouble <= datesPow[i] && datesPow[i] <= previousDateDouble)
+                if (startKey <= dayKeys[i] && dayKeys[i] <= dayKey)
                     index.Add(i);
             }
 
@@ -70,7 +70,7 @@ public static class StopTakeTrainer
             for (var i = 0; i < sampleCount; i++)
             {
                 var sourceIndex = index[i];
-                dates[i] = datesPow[sourceIndex];
+                dates[i] = dayKeys[sourceIndex];
                 closes[i] = closePrices[sourceIndex];
             }
 
@@ -92,7 +92,7 @@ public static class StopTakeTrainer
                 volatilityCounts[rounded] = volatilityCounts.TryGetValue(rounded, out var count) ? count + 1 : 1;
             }
 
-            (double OptPts, double OptEx, double[] OpEffect)? best = null;
+            (double Stop, double Take, double[] Returns)? best = null;
             var bestComputed = false;
 
             foreach (var (volatility, count) in volatilityCounts)
@@ -112,58 +112,58 @@ public static class StopTakeTrainer
                 if (best is null)
                     continue;
 
-                var (optPts, optEx, opEffect) = best.Value;
-                var opEffectStd = Stat.StdPop(opEffect);
+                var (stop, take, returns) = best.Value;
+                var returnsStd = Stat.StdPop(returns);
                 // Confidence averages a sample score, which saturates at 100 trades, and a
                 // stability score, which is 1 at zero spread and 0 at a spread of 5 or more.
                 // Example: 50 trades with std 2 gives (0.5 + 0.6) / 2 = 0.55.
-                var sampleScore = Math.Min(opEffect.Length / 100.0, 1.0);
-                var stabilityRaw = 1.0 - opEffectStd / 5.0;
+                var sampleScore = Math.Min(returns.Length / 100.0, 1.0);
+                var stabilityRaw = 1.0 - returnsStd / 5.0;
                 var stabilityScore = Math.Max(stabilityRaw, 0.0);
                 var confidenceRaw = (sampleScore + stabilityScore) / 2.0;
                 var confidence = stabilityRaw < 0
                     ? Stat.Round(confidenceRaw, 2)
                     : Stat.RoundNp(confidenceRaw, 2);
 
-                var positiveCount = opEffect.Count(static x => x > 0);
-                var positiveRatio = (double)positiveCount / opEffect.Length * 100.0;
+                var positiveCount = returns.Count(static x => x > 0);
+                var positiveRatio = (double)positiveCount / returns.Length * 100.0;
 
                 rows.Add(new StopTakeRow(
                     VolatilityLevel: volatility,
-                    LevelStop: Stat.RoundNp(optPts, 2),
-                    LevelTake: Stat.RoundNp(optEx, 2),
-                    AvgReturn: Stat.RoundNp(Stat.Mean(opEffect), 2),
-                    MaxReturn: Stat.RoundNp(opEffect.Max(), 2),
-                    MinReturn: Stat.RoundNp(opEffect.Min(), 2),
-                    StdReturn: Stat.RoundNp(opEffectStd, 2),
+                    LevelStop: Stat.RoundNp(stop, 2),
+                    LevelTake: Stat.RoundNp(take, 2),
+                    AvgReturn: Stat.RoundNp(Stat.Mean(returns), 2),
+                    MaxReturn: Stat.RoundNp(returns.Max(), 2),
+                    MinReturn: Stat.RoundNp(returns.Min(), 2),
+                    StdReturn: Stat.RoundNp(returnsStd, 2),
                     WinRate: Stat.RoundNp(positiveRatio, 2),
-                    SampleCount: opEffect.Length,
+                    SampleCount: returns.Length,
                     ConfidenceScore: confidence,
-                    LastUpdate: (long)previousDateDouble));
+                    LastUpdate: (long)dayKey));
             }
         }
 
         return rows;
     }
 
-    private static (double OptPts, double OptEx, double[] OpEffect)? OptimizeGrid(
+    private static (double Stop, double Take, double[] Returns)? OptimizeGrid(
         double[] prices,
         double[] dates,
         int analysisPeriod,
         int checkStep)
     {
         var bestPayoff = double.NegativeInfinity;
-        (double OptPts, double OptEx)? bestParams = null;
+        (double Stop, double Take)? bestParams = null;
 
         // Searches a 20x20 grid, each axis running 0.5 to 10.0 in 0.5 steps. The strict comparison
         // keeps the first pair found on ties.
-        for (var takeIndex = 0; takeIndex < 20; takeIndex++)
+        for (var stopIndex = 0; stopIndex < 20; stopIndex++)
         {
-            var takePct = 0.5 + takeIndex * 0.5;
-            for (var stopIndex = 0; stopIndex < 20; stopIndex++)
+            var stopPct = 0.5 + stopIndex * 0.5;
+            for (var takeIndex = 0; takeIndex < 20; takeIndex++)
             {
-                var stopPct = 0.5 + stopIndex * 0.5;
-                var simulation = SimulateStopTake(prices, dates, takePct, stopPct, analysisPeriod, checkStep);
+                var takePct = 0.5 + takeIndex * 0.5;
+                var simulation = SimulateStopTake(prices, dates, stopPct, takePct, analysisPeriod, checkStep);
                 if (simulation.Length == 0)
                     continue;
 
@@ -172,16 +172,15 @@ public static class StopTakeTrainer
                     continue;
 
                 bestPayoff = payoff;
-                bestParams = (takePct, stopPct);
+                bestParams = (stopPct, takePct);
             }
         }
 
         if (bestParams is null)
             return null;
 
-        var optPts = bestParams.Value.OptPts;
-        var optEx = bestParams.Value.OptEx;
-        return (optPts, optEx, SimulateStopTake(prices, dates, optPts, optEx, analysisPeriod, checkStep));
+        var (stop, take) = bestParams.Value;
+        return (stop, take, SimulateStopTake(prices, dates, stop, take, analysisPeriod, checkStep));
     }
 
     private static double[] SimulateStopTake(

@@ -46,7 +46,7 @@ public sealed class AnalyzerVolumeSpike
         // 비율을 0.5 단위로 라운드
         double ratio = Stat.RoundNp(currentVolume / maVolume * 2.0, 0) / 2.0;
 
-        return levels.TryGet(ratio, out var score) ? (score.Item1, score.Item2) : (0, 0);
+        return levels.TryGet(ratio, out var score) ? (score.Level, score.AvgScore) : (0, 0);
     }
 
     /// <summary>배치: 인덱스 [N, 2] (level, avgScore) 반환</summary>

@@ -1,4 +1,3 @@
-// file: MainWindow.xaml.cs
 using System.IO;
 using System.Windows;
 using Microsoft.Web.WebView2.Core;

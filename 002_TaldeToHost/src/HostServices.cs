@@ -1,4 +1,3 @@
-// file: Eng.cs
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -103,9 +102,9 @@ public static class PerfMon
     static readonly object _lock = new();
     static string _logDir = "";
     static readonly System.Collections.Concurrent.ConcurrentDictionary<string, Counter> _counters = new();
-    static readonly Dictionary<string, G> _gauges = new();
+    static readonly Dictionary<string, GaugeAcc> _gauges = new();
     sealed class Counter { public long N; }
-    sealed class G { public long N, Sum, Max; }
+    sealed class GaugeAcc { public long N, Sum, Max; }
 
     public static void Start(string dataRoot)
     {
@@ -147,7 +146,7 @@ public static class PerfMon
     {
         lock (_lock)
         {
-            if (!_gauges.TryGetValue(section, out var g)) _gauges[section] = g = new G();
+            if (!_gauges.TryGetValue(section, out var g)) _gauges[section] = g = new GaugeAcc();
             g.N++; g.Sum += value; if (value > g.Max) g.Max = value;
         }
     }
@@ -303,8 +302,8 @@ public sealed class SettingsStore : IDisposable
           ["etf"] = "exclude", ["market"] = "spot", ["scan"] = "vol",
           ["universe"] = "[\"AAPL\",\"TSLA\",\"NVDA\",\"AMD\"]", ["order_preset"] = "balanced",
           // 주문설정값 — 매수/매도별 주문 설정 JSON
-          ["order_buy"] = "{\"orderType\":\"limit\",\"tif\":\"DAY\",\"slip\":\"0.30\",\"offset\":\"1\",\"qtyUnit\":\"shares\",\"splitN\":2,\"splitMethod\":\"equal\",\"reorder\":true,\"reorderV\":\"30\",\"confirm\":false,\"cxWatch\":true,\"cxOpp\":true,\"cxTime\":true,\"cxTimeV\":\"30\",\"fixMax\":true,\"fixMaxV\":\"3\",\"fixHoga\":true,\"preOffset\":\"1\",\"preCancel\":\"30\",\"preReorder\":\"30\"}".Trim(),
-          ["order_sell"] = "{\"orderType\":\"limit\",\"tif\":\"DAY\",\"slip\":\"0.30\",\"offset\":\"1\",\"qtyUnit\":\"shares\",\"splitN\":1,\"splitMethod\":\"equal\",\"reorder\":true,\"reorderV\":\"30\",\"confirm\":false,\"cxWatch\":true,\"cxOpp\":true,\"cxTime\":true,\"cxTimeV\":\"30\",\"fixMax\":true,\"fixMaxV\":\"3\",\"fixHoga\":true,\"preOffset\":\"1\",\"preCancel\":\"30\",\"preReorder\":\"30\"}".Trim(),
+          ["order_buy"] = "{\"orderType\":\"limit\",\"tif\":\"DAY\",\"slip\":\"0.30\",\"offset\":\"1\",\"qtyUnit\":\"shares\",\"splitN\":2,\"splitMethod\":\"equal\",\"reorder\":true,\"reorderV\":\"30\",\"confirm\":false,\"cxWatch\":true,\"cxOpp\":true,\"cxTime\":true,\"cxTimeV\":\"30\",\"fixMax\":true,\"fixMaxV\":\"3\",\"fixHoga\":true,\"preOffset\":\"1\",\"preCancel\":\"30\",\"preReorder\":\"30\"}",
+          ["order_sell"] = "{\"orderType\":\"limit\",\"tif\":\"DAY\",\"slip\":\"0.30\",\"offset\":\"1\",\"qtyUnit\":\"shares\",\"splitN\":1,\"splitMethod\":\"equal\",\"reorder\":true,\"reorderV\":\"30\",\"confirm\":false,\"cxWatch\":true,\"cxOpp\":true,\"cxTime\":true,\"cxTimeV\":\"30\",\"fixMax\":true,\"fixMaxV\":\"3\",\"fixHoga\":true,\"preOffset\":\"1\",\"preCancel\":\"30\",\"preReorder\":\"30\"}",
           ["order_pre_use"] = "false" };
         { lock (_lock) { using var tx = _db.BeginTransaction(); using var cmd = _db.CreateCommand(); cmd.Transaction = tx;
             // Only missing keys are inserted. Stored user values stay untouched, and keys added

@@ -89,7 +89,7 @@ public sealed class LiveMicroService
             _micro.ProcessLive(s.Symbol, sr, i);
             // GetSignal and CurrentState take no symbol argument, so they reflect the last
             // ProcessLive call. This is why it all happens under the lock.
-            var (sig, up, dn) = _micro.GetSignal(0.7, 0.7);
+            var (sig, confidence, riskScore) = _micro.GetSignal(0.7, 0.7);
             var m = _micro.CurrentState;
             // amount burst: this tick's amount vs rolling avg (300-sample window), needs ~30 samples
             double burst = 0;
@@ -107,14 +107,14 @@ public sealed class LiveMicroService
             if (m is null) return null;
 
             var events = new List<object>();
-            foreach (var (dir, _, _, peak) in m.Layering)
-                events.Add(new { kind = "layering", side = dir == 1 ? "bid" : "ask", peak = Math.Round(peak, 2) });
-            foreach (var (_, _, peak) in m.PumpDump)
-                events.Add(new { kind = "pumpdump", peak = Math.Round(peak, 2) });
-            foreach (var (kind, hits, level, _, _, strength) in m.Iceberg)
-                events.Add(new { kind = "iceberg", dir = kind, level, hits, strength = Math.Round(strength, 2) });
-            foreach (var (_, _, _, _, depth, _) in m.StopHunt)
-                events.Add(new { kind = "stophunt", depth = Math.Round(depth, 2) });
+            foreach (var (side, _, _, conf) in m.Layering)
+                events.Add(new { kind = "layering", side = side == 1 ? "bid" : "ask", peak = Math.Round(conf, 2) });
+            foreach (var (_, _, conf) in m.PumpDump)
+                events.Add(new { kind = "pumpdump", peak = Math.Round(conf, 2) });
+            foreach (var (side, level, orderQty, _, _, risk) in m.Iceberg)
+                events.Add(new { kind = "iceberg", dir = side, level = orderQty, hits = level, strength = Math.Round(risk, 2) });
+            foreach (var (_, _, _, _, risk, _) in m.StopHunt)
+                events.Add(new { kind = "stophunt", depth = Math.Round(risk, 2) });
 
             return JsonSerializer.Serialize(new
             {
@@ -128,8 +128,8 @@ public sealed class LiveMicroService
                 bidConcentration = Math.Round(m.BidConcentration, 3),
                 askConcentration = Math.Round(m.AskConcentration, 3),
                 signal = sig,
-                signalUpScore = Math.Round(up, 3),
-                signalDownScore = Math.Round(dn, 3),
+                signalUpScore = Math.Round(confidence, 3),
+                signalDownScore = Math.Round(riskScore, 3),
                 risk = m.RiskLevel,
                 amtBurst = Math.Round(burst, 2),
                 events,
@@ -186,20 +186,20 @@ public sealed class LiveMicroService
         var n = bars.Count;
         var o = new double[n]; var h = new double[n]; var l = new double[n]; var c = new double[n];
         for (var i = 0; i < n; i++) { o[i] = bars[i].o; h[i] = bars[i].h; l[i] = bars[i].l; c[i] = bars[i].c; }
-        var outp = new List<object>();
-        var pat  = new int[n]; var str = new int[n];
+        var hits = new List<object>();
+        var aligned = new int[n]; var scratch = new int[n];
         foreach (var (name, fn) in CdlPatternCatalog.All)
         {
-            CdlPatternCatalog.ComputeAligned(fn, o, h, l, c, pat, str);
+            CdlPatternCatalog.ComputeAligned(fn, o, h, l, c, aligned, scratch);
             // Only the newest bar's value counts, so patterns are reported at the close of the
             // last finished minute.
-            var sig = pat[n - 1];
-            if (sig != 0) outp.Add(new { name, dir = sig > 0 ? 1 : -1, strength = sig });
+            var sig = aligned[n - 1];
+            if (sig != 0) hits.Add(new { name, dir = sig > 0 ? 1 : -1, strength = sig });
             // Results are limited to the first six patterns in catalog order that match the last
             // bar.
-            if (outp.Count >= 6) break;   // cap at 6 recent hits
+            if (hits.Count >= 6) break;   // cap at 6 recent hits
         }
-        return outp.ToArray();
+        return hits.ToArray();
     }
 
     private sealed class SymState

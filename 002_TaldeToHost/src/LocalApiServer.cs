@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.AspNetCore.Builder;
@@ -345,10 +344,10 @@ public sealed class LocalApiServer : IAsyncDisposable
             }
             EnsureRecording(broker);
             var market = (brokerId == "binance" || brokerId == "coinbase") ? PaperMarket.Crypto : PaperMarket.UsStock;
-            int assetMin = int.TryParse(_settings.Get("avg_time", "30"), out var atv) ? Math.Max(0, atv) : 30;
+            int warmupRows = int.TryParse(_settings.Get("avg_time", "30"), out var atv) ? Math.Max(0, atv) : 30;
             // 최대 참조 구간보다 짧으면 창 전체 평균이 0으로 고정 — 매수·매도 식 중 더 긴 구간을 강제
-            assetMin = Math.Max(assetMin, DslWindow.MaxWindow(buy, sell) + 1);
-            var trader = new PaperAutoTrader(buy, sell, betting, market, 86400, assetMin, gates);
+            warmupRows = Math.Max(warmupRows, DslWindow.MaxWindow(buy, sell) + 1);
+            var trader = new PaperAutoTrader(buy, sell, betting, market, 86400, warmupRows, gates);
             // Live routing needs both the request flag and the live_routing_armed setting.
             // Otherwise the session runs as paper, and the journal records it as "paper".
             if (routeOrders && !_settings.GetBool("live_routing_armed", false))
@@ -391,7 +390,7 @@ public sealed class LocalApiServer : IAsyncDisposable
                         bool market = cfg.Market && regularEt;                 // 정규장 밖에서는 시장가 불가
                         // Outside regular hours with order_pre_use on, the pre-market offset is
                         // used. Otherwise the normal offset applies.
-                        double offT = (!regularEt && preUse) ? cfg.PreOffsetTicks : cfg.OffsetTicks;
+                        double offsetTicks = (!regularEt && preUse) ? cfg.PreOffsetTicks : cfg.OffsetTicks;
                         double price;
                         if (market) price = 0;                                 // 시장가(가격 미지정)
                         else if (cryptoBroker) price = trade.Price;            // 크립토는 소수점 가격 그대로
@@ -402,7 +401,7 @@ public sealed class LocalApiServer : IAsyncDisposable
                             // price: below it for buys, above it for sells. For example, at price
                             // 10.00 with a unit of 0.01 and an offset of 2, a buy is placed at
                             // 9.98 and a sell at 10.02.
-                            double raw = trade.Side == "BUY" ? trade.Price - offT * unit : trade.Price + offT * unit;
+                            double raw = trade.Side == "BUY" ? trade.Price - offsetTicks * unit : trade.Price + offsetTicks * unit;
                             // Prices under 1 keep 4 decimals; for example 0.51237 becomes 0.5124.
                             // Other prices round to cents.
                             price = Math.Round(raw, raw < 1 ? 4 : 2);          // 1달러 미만이면 소수점 4자리
@@ -668,12 +667,12 @@ public sealed class LocalApiServer : IAsyncDisposable
         {
             var body = await request.ReadFromJsonAsync<Dictionary<string, JsonElement>>() ?? new();
             // A missing or non-string field yields the default.
-            string RR(string k, string dflt = "")
+            string ReadString(string k, string dflt = "")
             {
                 if (!body.TryGetValue(k, out var v) || v.ValueKind != JsonValueKind.String) return dflt;
                 return v.GetString() ?? dflt;
             }
-            int RS(string k, int dflt = 0)
+            int ReadInt(string k, int dflt = 0)
             {
                 // A missing or non-int32 field yields the default. For example, trainDays falls
                 // back to 2.
@@ -682,7 +681,7 @@ public sealed class LocalApiServer : IAsyncDisposable
             }
             var files = body.TryGetValue("files", out var fe) && fe.ValueKind == JsonValueKind.Array
                 ? fe.EnumerateArray().Select(e => e.GetString() ?? "").Where(s => s.Length > 0).ToList() : new List<string>();
-            string buy = RR("buy"), sell = RR("sell"), vars = RR("vars");
+            string buy = ReadString("buy"), sell = ReadString("sell"), vars = ReadString("vars");
             double betting = body.TryGetValue("betting", out var be) ? be.GetDouble() : 100.0;
             if (files.Count == 0) return Results.BadRequest(new { error = "최적화할 녹화 파일을 선택하세요." });
             if (buy.Length == 0 || sell.Length == 0) return Results.BadRequest(new { error = "매수/매도 전략이 비어 있습니다." });
@@ -703,8 +702,8 @@ public sealed class LocalApiServer : IAsyncDisposable
                     if (_autoTrader != null || _paperStarting)
                         return Results.BadRequest(new { error = "자동매매 엔진이 가동 중입니다 — 정지한 뒤 최적화를 실행하세요." });
                     if (_backtest.TryStartOptimize(new(files, buy, sell, vars, betting, avgTime,
-                        RR("timeStart"), RR("timeEnd"), RR("method", "grid"), RR("objective", "tg"),
-                        RS("maxTrials"), RS("earlyStop"), RR("mode", "optimize"), RS("trainDays", 2), RS("testDays", 1), gates)))
+                        ReadString("timeStart"), ReadString("timeEnd"), ReadString("method", "grid"), ReadString("objective", "tg"),
+                        ReadInt("maxTrials"), ReadInt("earlyStop"), ReadString("mode", "optimize"), ReadInt("trainDays", 2), ReadInt("testDays", 1), gates)))
                         return Results.Json(new { started = true });
                 }
                 return Results.BadRequest(new { error = "이미 백테스트/최적화가 실행 중입니다." });
@@ -1001,7 +1000,7 @@ public sealed class LocalApiServer : IAsyncDisposable
             }
             if (hasClients) PerfMon.Gauge("sse_q", qMax);
             // SSE 클라이언트가 있을 때만 직렬화
-            string? scanQuote = hasClients
+            string? quoteJson = hasClients
                 ? JsonSerializer.Serialize(new
                   {
                       type = "quote",
@@ -1031,7 +1030,7 @@ public sealed class LocalApiServer : IAsyncDisposable
             catch { }
             PerfMon.Track("micro", m0);
             // The micro update is queued before the quote it came from.
-            if (scanQuote != null) BroadcastQuote(scanQuote);
+            if (quoteJson != null) BroadcastQuote(quoteJson);
             PerfMon.Track("snapshot_total", hookStart);
         };
     }
@@ -1172,7 +1171,7 @@ public sealed class LocalApiServer : IAsyncDisposable
     /// </summary>
     private static ExecCfg ParseExecCfg(string json)
     {
-        bool market = false; double offT = 0, preOff = 1; int splitN = 1; string splitM = "equal";
+        bool market = false; double offsetTicks = 0, preOff = 1; int splitN = 1; string splitM = "equal";
         if (!string.IsNullOrWhiteSpace(json))
         {
             try
@@ -1180,14 +1179,14 @@ public sealed class LocalApiServer : IAsyncDisposable
                 using var doc = JsonDocument.Parse(json);
                 var r = doc.RootElement;
                 market = r.TryGetProperty("orderType", out var ot) && ot.GetString() == "market";
-                if (r.TryGetProperty("offset", out var o) && double.TryParse(o.GetString(), out var og)) offT = og;
+                if (r.TryGetProperty("offset", out var o) && double.TryParse(o.GetString(), out var og)) offsetTicks = og;
                 if (r.TryGetProperty("preOffset", out var po) && double.TryParse(po.GetString(), out var pog)) preOff = pog;
                 if (r.TryGetProperty("splitN", out var sn) && sn.ValueKind == JsonValueKind.Number) splitN = Math.Max(1, sn.GetInt32());
                 if (r.TryGetProperty("splitMethod", out var sm)) splitM = sm.GetString() ?? "equal";
             }
             catch { }
         }
-        return new ExecCfg(market, offT, splitN, splitM, preOff);
+        return new ExecCfg(market, offsetTicks, splitN, splitM, preOff);
     }
 
     /// <summary>분할주문 — equal: 균등 / inc: 증가(1,2,..,n 비율) / dec: 감소(n,..,2,1 비율).
@@ -1252,7 +1251,7 @@ public sealed class LocalApiServer : IAsyncDisposable
         {
             var subscribedAt = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
             var cooldown = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
-            var tvCooldown = TimeSpan.FromMinutes(10); // 구독 실패 종목 재시도 쿨다운
+            var retryCooldown = TimeSpan.FromMinutes(10); // 구독 실패 종목 재시도 쿨다운
             using var timer = new PeriodicTimer(TimeSpan.FromSeconds(30));
             try
             {
@@ -1275,7 +1274,7 @@ public sealed class LocalApiServer : IAsyncDisposable
                                 // tried again.
                                 if (cooldown.TryGetValue(code, out var until))
                                 {
-                                    if (DateTime.UtcNow - until < tvCooldown) continue;
+                                    if (DateTime.UtcNow - until < retryCooldown) continue;
                                     cooldown.Remove(code); // 쿨다운 경과 → 재시도 자격 회복
                                 }
                                 // Symbols already subscribed count toward topN without subscribing

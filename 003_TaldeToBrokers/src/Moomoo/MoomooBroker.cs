@@ -26,6 +26,7 @@ public sealed class MoomooBroker : BrokerBase, IOrders, IAccount
     private uint _serial;
     private long _accId, _connId;
     private bool _closing;
+    private int _sessionCount;
 
     public MoomooBroker(BrokerSettings settings)
     {
@@ -184,10 +185,13 @@ public sealed class MoomooBroker : BrokerBase, IOrders, IAccount
     private async Task ReconnectAsync(string reason)
     {
         _session?.Cancel();
+        var count = Volatile.Read(ref _sessionCount);
         SetState(ConnectionState.Reconnecting, reason);
         while (!_closing)
         {
             await Task.Delay(1000);
+            // A connect or disconnect meanwhile closed this session; the loop leaves the new one alone.
+            if (count != Volatile.Read(ref _sessionCount)) return;
             try
             {
                 var failure = await OpenAsync(CancellationToken.None);
@@ -300,6 +304,7 @@ public sealed class MoomooBroker : BrokerBase, IOrders, IAccount
     private async Task CloseSessionAsync()
     {
         _closing = true;
+        Interlocked.Increment(ref _sessionCount);
         _session?.Cancel();
         _tcp?.Dispose();
         _tcp = null;

@@ -81,7 +81,7 @@ public sealed class MoomooTests
     }
 
     [Fact]
-    public async Task A_dropped_gateway_socket_sets_reconnecting()
+    public async Task A_dropped_gateway_socket_sets_reconnecting_and_a_connect_meanwhile_keeps_one_session()
     {
         var venue = await VenueKit.StartAsync();
         await using var broker = Broker(venue);
@@ -89,5 +89,15 @@ public sealed class MoomooTests
         await venue.DisposeAsync();
         await VenueKit.Until(() => broker.State == ConnectionState.Reconnecting, "Reconnecting");
         Assert.NotEmpty(broker.LastReason);
+
+        // A connect pressed while it is still reconnecting ends that loop: one session, one fill.
+        await using var again = await TaldeTo.Venue.Venue.StartAsync(new(VenueKit.Ticks, 0, Speed: 10, OpendPort: venue.OpendPort, Watchlists: VenueKit.Watchlists));
+        var seen = new Seen(broker);
+        await broker.ConnectAsync(CancellationToken.None);
+        await Task.Delay(1500);
+        await broker.Orders.PlaceOrderAsync(new OrderRequest("AAPL", OrderSide.Buy, OrderKind.Market, 1, 0, "DAY", "once"));
+        await VenueKit.Until(() => seen.Orders.Any(o => o.Status == OrderStatus.Filled), "the fill");
+        await Task.Delay(300);
+        Assert.Single(seen.Orders, o => o.Status == OrderStatus.Filled);
     }
 }

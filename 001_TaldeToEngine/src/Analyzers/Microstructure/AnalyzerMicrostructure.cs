@@ -165,7 +165,7 @@ public sealed class AnalyzerMicrostructure
         double early = N.Mean(imbArr.AsSpan(0, half));
         // Difference of the mean imbalance in the later half versus the earlier half, divided by
         // half; e.g. historyCnt 30, means 0.1 and 0.4 give (0.4-0.1)/15 = 0.02.
-        double recent = (N.Mean(imbArr.AsSpan(half)) - early) / half;
+        double imbalanceTrend = (N.Mean(imbArr.AsSpan(half)) - early) / half;
 
         double askConc = Concentration(askQ, totalAskQty);
         double bidConc = Concentration(bidQ, totalBidQty);
@@ -182,7 +182,7 @@ public sealed class AnalyzerMicrostructure
             Imbalance = imbalance,
             AskConcentration = askConc,
             BidConcentration = bidConc,
-            ImbalanceTrend = recent,
+            ImbalanceTrend = imbalanceTrend,
             PressureLevel = pressure,
             Layering = DetectLayering(hist),
             PumpDump = DetectPumpDump(hist),
@@ -409,7 +409,7 @@ public sealed class AnalyzerMicrostructure
         double imbR = Math.Abs(s.Imbalance);
         // Depth deviation from 1.0 is scaled by the threshold and capped at 1.
         double depthR = Math.Min(Math.Abs(1.0 - s.DepthRatio) / _p.DepthRateThreshold, 1.0);
-        double base_ = (imbR + depthR) / 2.0;
+        double bookR = (imbR + depthR) / 2.0;
 
         double riskScore = s.RiskLevel switch
         {
@@ -432,7 +432,7 @@ public sealed class AnalyzerMicrostructure
 
         // Mean of three sub-scores, each roughly in [0, 1]; stored on the state so
         // CalculateConfidence can reuse it.
-        double total = N.RoundNp((base_ + manipR + mktR) / 3.0, 2);
+        double total = N.RoundNp((bookR + manipR + mktR) / 3.0, 2);
         s.TotalRisk = total;
         return total;
     }

@@ -27,10 +27,10 @@ namespace TaldeTo.Engine.Analyzers.Risk
         public AnalyzerRisk(string marketType, FactorIndex findex, int minData = 30)
         {
             _minData = minData;
-            // A factor index without a candle-open column is treated as ETF / US stock,
-            // which selects the stricter risk parameters.
-            bool isEtfOrUs = !findex.Contains("CandleOpen") && !findex.Contains("분봉시가");
-            _p = RiskParams.For(marketType, isEtfOrUs);
+            // A factor index without a candle-open column is a one-second series, which selects
+            // the tick presets.
+            bool isTick = !findex.Contains("CandleOpen") && !findex.Contains("분봉시가");
+            _p = RiskParams.For(marketType, isTick);
 
             _idxCurrPrice = findex["Price"];
             _idxVolume = findex["DayAmount"];
